@@ -1,0 +1,7 @@
+namespace Service.ServiceManager
+{
+    public interface IServiceManagerObserver
+    {
+        void Update();
+    }
+}
