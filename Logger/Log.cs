@@ -7,7 +7,8 @@ using log4net.Config;
 namespace Logger
 {
     /// <summary>
-    /// The programs' one log, over log4net. Until SetConfig loads a file it writes to the console.
+    /// The programs' one log, over log4net: log4net.config beside the assembly when it is there,
+    /// else the console, until SetConfig loads another file.
     /// </summary>
     public static class Log
     {
@@ -16,6 +17,7 @@ namespace Logger
         static Log()
         {
             BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetExecutingAssembly()));
+            SetConfig("log4net.config");
         }
 
         /// <summary>

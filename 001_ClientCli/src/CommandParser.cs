@@ -161,10 +161,10 @@ namespace ClientCli
                     switch (pinPolicy.Policy)
                     {
                         case "pin_required":
-                            config.PinPolicy = Config.PinPolicyType.pin_required;
+                            config.PinPolicy = Config.PinPolicyType.PinRequired;
                             break;
                         case "pin_prohibited":
-                            config.PinPolicy = Config.PinPolicyType.pin_prohibited;
+                            config.PinPolicy = Config.PinPolicyType.PinProhibited;
                             break;
                         default:
                             Console.WriteLine("Invalid PIN policy!");
@@ -219,11 +219,11 @@ namespace ClientCli
             {
                 Console.WriteLine("Proxy configurations:\n{");
 
-                if (config.Proxy.Source == Config.ProxySource.system_default)
+                if (config.Proxy.Source == Config.ProxySource.System)
                 {
                     Console.WriteLine("\tProxy source: System default proxy settings (SYSTEM WIDE CONFIGURED PROXY SETTINGS ONLY)");
 
-                } else if (config.Proxy.Source == Config.ProxySource.manual)
+                } else if (config.Proxy.Source == Config.ProxySource.Manual)
                 {
                     Console.WriteLine($"\tSource: Mannal proxy settings");
                     Console.WriteLine("\tIP address and port: " + config.Proxy.Host + ":" + config.Proxy.Port);
@@ -254,7 +254,7 @@ namespace ClientCli
                     // system default proxy settings
                     Config.ProxyConfig pxconf = new Config.ProxyConfig
                     {
-                        Source = Config.ProxySource.system_default,
+                        Source = Config.ProxySource.System,
                         Host = null,
                         Port = null,
                         Username = null,
@@ -272,7 +272,7 @@ namespace ClientCli
                     {
                         Config.ProxyConfig pxconf = new Config.ProxyConfig
                         {
-                            Source = Config.ProxySource.manual,
+                            Source = Config.ProxySource.Manual,
                             Host = proxy.ProxyIpAddress,
                             Port = proxy.ProxyPort,
                             Username = null,
@@ -287,7 +287,7 @@ namespace ClientCli
                     {
                         Config.ProxyConfig pxconf = new Config.ProxyConfig
                         {
-                            Source = Config.ProxySource.manual,
+                            Source = Config.ProxySource.Manual,
                             Host = proxy.ProxyIpAddress,
                             Port = proxy.ProxyPort,
                             Username = proxy.ProxyUsername,
@@ -437,7 +437,7 @@ namespace ClientCli
             {
                 if (opts.AccessKeyServiceStop)
                 {
-                    Utils.StartProcess(PATH_TO_CURRENT_DIR + @"\Utils\stop-tag-service.bat");
+                    Utils.StartProcess(PATH_TO_CURRENT_DIR + @"/Utils/stop-tag-service.bat");
                 }
                 if (opts.DriverStop)
                 {
@@ -451,7 +451,7 @@ namespace ClientCli
             }
             else
             {
-                Utils.StartProcess(PATH_TO_CURRENT_DIR + @"\Utils\stop-service.bat");
+                Utils.StartProcess(PATH_TO_CURRENT_DIR + @"/Utils/stop-service.bat");
             }
         }
 
@@ -461,7 +461,7 @@ namespace ClientCli
             {
                 if (opts.AccessKeyServiceStart)
                 {
-                    Utils.StartProcess(PATH_TO_CURRENT_DIR + @"\Utils\start-tag-service.bat");
+                    Utils.StartProcess(PATH_TO_CURRENT_DIR + @"/Utils/start-tag-service.bat");
                 }
                 if (opts.DriverStart)
                 {
@@ -475,7 +475,7 @@ namespace ClientCli
             }
             else
             {
-                Utils.StartProcess(PATH_TO_CURRENT_DIR + @"\Utils\start-service.bat");
+                Utils.StartProcess(PATH_TO_CURRENT_DIR + @"/Utils/start-service.bat");
             }
         }
 

@@ -133,7 +133,7 @@ namespace ClientCli
             if (config.Proxy != null)
             {
                 Console.WriteLine("Proxy configurations:\n{");
-                if (config.Proxy.Source == Service.Configuration.Config.ProxySource.SystemDefault)
+                if (config.Proxy.Source == Service.Configuration.Config.ProxySource.System)
                 {
                     Console.WriteLine("\tProxy source: System default proxy settings (SYSTEM WIDE CONFIGURED PROXY SETTINGS ONLY)");
                 }
@@ -178,7 +178,7 @@ namespace ClientCli
                 {
                     config.Proxy = new Service.Configuration.Config.ProxyConfig
                     {
-                        Source = Service.Configuration.Config.ProxySource.SystemDefault,
+                        Source = Service.Configuration.Config.ProxySource.System,
                         Host = null,
                         Port = null,
                         Username = null,
@@ -303,7 +303,7 @@ namespace ClientCli
 
         /// <summary>
         /// The default address is set first, so both -d and an empty or missing -a use it. -d wins
-        /// when both flags are given. The Offline option is never read here.
+        /// when both flags are given. The Offline option is passed on as given.
         /// </summary>
         private static void RunStartDevelopmentMode(DevelopmentCommandOptions opts)
         {
@@ -319,7 +319,7 @@ namespace ClientCli
             }
             // The server address is sent over gRPC, so the service has to be running. The restart
             // that follows is what makes it take effect.
-            ServiceManagerGrpcApi.SetDevMode(serverAddress);
+            ServiceManagerGrpcApi.SetDevMode(serverAddress, opts.Offline);
             Utils.RestartService();
         }
 
@@ -348,7 +348,7 @@ namespace ClientCli
             else
             {
                 // default
-                Utils.StartProcess(PATH_TO_CURRENT_DIR + "\\Utils\\stop-service.bat");
+                Utils.StartProcess(PATH_TO_CURRENT_DIR + "/Utils/stop-service.bat");
             }
         }
 
@@ -370,7 +370,7 @@ namespace ClientCli
             else
             {
                 // default
-                Utils.StartProcess(PATH_TO_CURRENT_DIR + "\\Utils\\start-service.bat");
+                Utils.StartProcess(PATH_TO_CURRENT_DIR + "/Utils/start-service.bat");
             }
         }
 

@@ -45,6 +45,8 @@ namespace ClientCli
 
         public static void RestartTagService()
         {
+            StartProcess(_currentDir + "/Utils/stop-tag-service.bat");
+            StartProcess(_currentDir + "/Utils/start-tag-service.bat");
         }
 
         /// <summary>
@@ -53,8 +55,8 @@ namespace ClientCli
         /// </summary>
         public static void RestartService()
         {
-            StartProcess(_currentDir + "\\Utils\\stop-service.bat");
-            StartProcess(_currentDir + "\\Utils\\start-service.bat");
+            StartProcess(_currentDir + "/Utils/stop-service.bat");
+            StartProcess(_currentDir + "/Utils/start-service.bat");
         }
     }
 }

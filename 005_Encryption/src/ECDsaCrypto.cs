@@ -93,9 +93,9 @@ namespace Encryption
                 {
                     using (CryptoStream encryptBoxStream = new CryptoStream(mStream, encryptor, CryptoStreamMode.Write))
                     {
-                        using (StreamWriter encryptWriter = new StreamWriter(encryptBoxStream, Encoding.Default))
+                        using (StreamWriter encryptWriter = new StreamWriter(encryptBoxStream, Encoding.Latin1))
                         {
-                            encryptWriter.Write(Encoding.Default.GetString(data));
+                            encryptWriter.Write(Encoding.Latin1.GetString(data));
                         }
 
                         encrypted = mStream.ToArray();
@@ -127,14 +127,14 @@ namespace Encryption
                 {
                     using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                     {
-                        using (var srDecrypt = new StreamReader(csDecrypt, Encoding.Default))
+                        using (var srDecrypt = new StreamReader(csDecrypt, Encoding.Latin1, false))
                         {
                             original = srDecrypt.ReadToEnd();
                         }
                     }
                 }
             }
-            return Encoding.Default.GetBytes(original);
+            return Encoding.Latin1.GetBytes(original);
         }
 
         public string Decrypt(string chipher, PaddingMode padding = PaddingMode.None)
@@ -219,7 +219,8 @@ namespace Encryption
                         KeyUsage = CngKeyUsages.AllUsages,
                         KeyCreationOptions = CngKeyCreationOptions.OverwriteExistingKey
                     };
-                    CngKey.Create(CngAlgorithm.ECDsaP256, CngKeyID, cngParams);
+                    _key = CngKey.Create(CngAlgorithm.ECDsaP256, CngKeyID, cngParams);
+                    _ecdsaCng = new ECDsaCng(_key);
                 }
             }
         }

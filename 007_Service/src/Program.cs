@@ -1,5 +1,6 @@
 using Logger;
 using static Service.Constants;
+using System;
 using System.Reflection;
 using Service.ServiceManager;
 
@@ -13,7 +14,8 @@ namespace Service
             Log.Info($"DaldaBex AccessKey service v{Assembly.GetEntryAssembly().GetName().Version}");
             // Init must come before Start so the service name is set when the Router chooses its
             // key handler.
-            ServiceManager.Service.Init(SecurityKeyNames.AccessKey);
+            // "SmartPhone" starts the PairingTool edition; no argument starts AccessKey.
+            ServiceManager.Service.Init(args.Length > 0 ? Enum.Parse<SecurityKeyNames>(args[0]) : SecurityKeyNames.AccessKey);
             ServiceManager.Service.Start();
         }
     }

@@ -65,7 +65,7 @@ namespace Service
 
             // ServiceManager.Service must already be initialised, because its Name decides which
             // single key handler gets registered.
-            if(ServiceManager.Service.Name == ServiceName.SmartPhone)
+            if(ServiceManager.Service.Name == SecurityKeyNames.SmartPhone)
                 SecurityKeys.Add(SecurityKeyNames.SmartPhone, new SmartPhoneSecurityKey());
             else
                 SecurityKeys.Add(SecurityKeyNames.AccessKey, new AccessKeySecurityKey());

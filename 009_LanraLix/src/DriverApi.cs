@@ -259,7 +259,7 @@ namespace LanraLix
 
             // \\.\pipe\ is the local named-pipe namespace, so File.Exists tells whether a server
             // has created each pipe yet.
-            while (!File.Exists($"\\\\.\\pipe\\{TxPipeName}") || !File.Exists($"\\\\.\\pipe\\{RxPipeName}"))
+            while (!File.Exists(PipePath(TxPipeName)) || !File.Exists(PipePath(RxPipeName)))
             {
                 Thread.Sleep(100);
                 counter += 1;
@@ -274,6 +274,15 @@ namespace LanraLix
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Where a pipe's server end shows in the file system: \\.\pipe\ on Windows, a socket
+        /// named CoreFxPipe_ in the temp folder elsewhere.
+        /// </summary>
+        private static string PipePath(string pipeName)
+        {
+            return OperatingSystem.IsWindows() ? $"\\\\.\\pipe\\{pipeName}" : Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName);
         }
 
         /// <summary>

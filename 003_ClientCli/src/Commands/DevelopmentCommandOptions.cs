@@ -15,7 +15,7 @@ namespace ClientCli.Commands
         public bool Default { get; set; }
 
         /// <summary>
-        /// Parsed but never used by the dev-mode handler.
+        /// Passed on to the service by the dev-mode handler along with the server address.
         /// </summary>
         [Option('o', "offline", Required = false, HelpText = "Offline mode ['auto', 'offline', 'online'].")]
         public string Offline { get; set; }

@@ -14,7 +14,7 @@ namespace Fido.CTAP
         /// transport.
         /// </summary>
         Cancel = 0x91,
-        Error = 0x3F,
+        Error = 0xBF,
         KeepAlive = 0xBB
     }
 }

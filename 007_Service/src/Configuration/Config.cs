@@ -261,7 +261,7 @@ namespace Service.Configuration
         {
             try
             {
-                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\config.xml";
+                return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "config.xml");
             }
             catch (Exception e)
             {

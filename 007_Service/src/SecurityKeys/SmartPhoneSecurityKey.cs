@@ -22,11 +22,11 @@ namespace Service.SecurityKeys
             if (ServiceManager.Service.GlobalConfig.Dev == null)
             {
                 // Release version
-                _api = new SmartPhoneApi("https://api.server.example/v2", ServiceManager.Service.GlobalConfig.Token, true, Utils.GetProxy());
+                _api = new SmartPhoneApi("https://api.server.example/v2", ServiceManager.Service.GlobalConfig.Token, true, Utilities.Utils.GetProxy());
             }
             else
             {
-                _api = new SmartPhoneApi(ServiceManager.Service.GlobalConfig.Dev.ServerAddress, ServiceManager.Service.GlobalConfig.Token, true, Utils.GetProxy());
+                _api = new SmartPhoneApi(ServiceManager.Service.GlobalConfig.Dev.ServerAddress, ServiceManager.Service.GlobalConfig.Token, true, Utilities.Utils.GetProxy());
             }
             _api.SocketIO.MessageDeliveredEventHandler += NotifyMessageDelivered;
             _api.SocketIO.SocketResponseReadyEventHandler += SmartPhoneResponseReceived;

@@ -87,7 +87,13 @@ namespace Service.Utilities
         public static bool IsConnectedToInternet()
         {
             // Reloads the config on every poll, so proxy changes apply without a restart.
-            Config.ProxyConfig proxyConfig = Config.Load().Proxy;
+            Config config = Config.Load();
+            Config.ProxyConfig proxyConfig = config.Proxy;
+            // dev-mode -o: "offline" and "online" give the answer; "auto" or none checks.
+            if (config.Dev?.Offline == "offline" || config.Dev?.Offline == "online")
+            {
+                return config.Dev.Offline == "online";
+            }
             IWebProxy webProxy = null;
 
             if(proxyConfig != null)
@@ -111,7 +117,7 @@ namespace Service.Utilities
                 if(proxyConfig == null)
                 {
                     Ping ping = new Ping();
-                    string destination = "8.8.8.8";
+                    string destination = Environment.GetEnvironmentVariable("DALDABEX_PING_DESTINATION") ?? "8.8.8.8";
                     byte[] buffer = new byte[32];
                     int timeout = 3500;
                     PingOptions pingOptions = new PingOptions();
@@ -176,6 +182,32 @@ namespace Service.Utilities
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// True when this PC's name differs from the one last sent to the server, which is kept in
+        /// pcname.txt beside the config; a PC that never sent its name counts as changed.
+        /// </summary>
+        public static bool IsPcNameChanged()
+        {
+            string file = GetPcNameFileLocation();
+            return !System.IO.File.Exists(file) || System.IO.File.ReadAllText(file) != Environment.MachineName;
+        }
+
+        /// <summary>
+        /// Sends this PC's name to the server the config points at, and keeps it once the server took it.
+        /// </summary>
+        public static void SendPcNameToServer()
+        {
+            if (ServerApi.SmartPhone.SmartPhoneApi.SendPcName(Environment.MachineName))
+            {
+                System.IO.File.WriteAllText(GetPcNameFileLocation(), Environment.MachineName);
+            }
+        }
+
+        private static string GetPcNameFileLocation()
+        {
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "pcname.txt");
         }
     }
 }

@@ -28,7 +28,7 @@ namespace IxteVio.Pages
                     }
                 }
             }
-            Process.Start(new ProcessStartInfo(url));
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             // History is cleared before shutdown, so this page can't be navigated back to.
             MainWindow.ClearBackHistory();
             System.Windows.Application.Current.Shutdown();

@@ -283,7 +283,7 @@ namespace IxteVio.Pages
         {
             try
             {
-                Process.Start(new ProcessStartInfo(Properties.Resources.HelpUrl));
+                Process.Start(new ProcessStartInfo(Properties.Resources.HelpUrl) { UseShellExecute = true });
                 // Marks navigation handled so the Hyperlink does not try to navigate the page
                 // frame itself.
                 e.Handled = true;

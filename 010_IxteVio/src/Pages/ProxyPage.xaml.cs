@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Service.Configuration;
 using Service;
+using ServiceManager = Service.ServiceManager;
 using IxteVio.Utilities;
 
 namespace IxteVio.Pages
@@ -109,7 +110,7 @@ namespace IxteVio.Pages
                     Config config = Config.Load();
                     config.Proxy = new Config.ProxyConfig()
                     {
-                        Source = Config.ProxySource.UserDefined,
+                        Source = Config.ProxySource.Manual,
                         Host = HostTextBox.Text,
                         Port = PortTextBox.Text,
                         Username = UsernameTextBox.Text,

@@ -91,7 +91,7 @@ namespace IxteVio.Pages
                     // status change to report success.
                     string url = Properties.Resources.LoginUrl;
 
-                    Process.Start(new ProcessStartInfo(url));
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                     MainWindow.ShowWaitForLogin();
                 }
                 else if (Global.Status == ApplicationStatus.Deactive)
@@ -180,7 +180,7 @@ namespace IxteVio.Pages
         {
             try
             {
-                Process.Start(new ProcessStartInfo(Properties.Resources.HelpUrl));
+                Process.Start(new ProcessStartInfo(Properties.Resources.HelpUrl) { UseShellExecute = true });
                 // Marks the click handled only when the browser started.
                 e.Handled = true;
             }

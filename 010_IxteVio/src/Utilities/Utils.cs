@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Reflection;
+using GrpcClients;
+
+namespace IxteVio.Utilities
+{
+    public static class Utils
+    {
+        /// <summary>
+        /// The service scripts sit in the Utils folder beside the assembly, as the CLI ships them.
+        /// </summary>
+        private static string _currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+
+        /// <summary>
+        /// Sends one message to the first instance's pipe; the message ends when the pipe closes.
+        /// </summary>
+        public static void WriteToPipe(string pipeName, string message)
+        {
+            using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out))
+            {
+                client.Connect(5000);
+                using (var writer = new StreamWriter(client))
+                {
+                    writer.Write(message);
+                }
+            }
+        }
+
+        public static void EnableDriver()
+        {
+            GRPCResponse response = ServiceManagerGrpcApi.EnableDriver();
+            if (!response.success)
+                throw new Exception(response.message);
+        }
+
+        public static void DisableDriver()
+        {
+            GRPCResponse response = ServiceManagerGrpcApi.DisableDriver();
+            if (!response.success)
+                throw new Exception(response.message);
+        }
+
+        public static void StartService()
+        {
+            StartProcess(Path.Combine(_currentDir, "Utils", "start-service.bat"));
+        }
+
+        /// <summary>
+        /// Stops and then starts the service, each script run to its end.
+        /// </summary>
+        public static void RestartService()
+        {
+            StartProcess(Path.Combine(_currentDir, "Utils", "stop-service.bat"));
+            StartProcess(Path.Combine(_currentDir, "Utils", "start-service.bat"));
+        }
+
+        private static void StartProcess(string fileName)
+        {
+            var process = new Process
+            {
+                StartInfo = new ProcessStartInfo
+                {
+                    FileName = fileName,
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                    CreateNoWindow = true
+                }
+            };
+
+            process.Start();
+            process.WaitForExit();
+        }
+    }
+}
