@@ -236,8 +236,12 @@ namespace LanraLix
                     throw new Exception("[DriverApi.ReadBytes] Pipe is not connected");
                 }
 
-                // A short read leaves the rest of the buffer zero.
-                _inputPipe.Read(bufferSize, buffer);
+                // A short read leaves the rest of the buffer zero; no bytes at all means the driver
+                // closed its end, which IsConnected does not show on every platform.
+                if (_inputPipe.Read(bufferSize, buffer) == 0)
+                {
+                    throw new Exception("[DriverApi.ReadBytes] Pipe is not connected");
+                }
             }
 
             return buffer;
