@@ -1,5 +1,6 @@
 // Stand-in for the virtual FIDO HID driver. It serves the driver's two named pipes for one edition
-// (argument AccessKey or PairingTool), greets the service with 64 bytes of 1 on each, then frames
+// (argument AccessKey or PairingTool), greets the service with 64 bytes of 1 on each (again after
+// each service restart), then frames
 // each CTAPHID message typed on standard input ("<channel hex> <command hex> <payload hex>") into
 // 64-byte reports on the Tx pipe, and prints each reply read from the Rx pipe the same way, after "< ".
 using System;
@@ -10,36 +11,42 @@ using System.Linq;
 using System.Threading;
 
 string edition = args.Length > 0 ? args[0] : "AccessKey";
-var tx = new NamedPipeServerStream($"DaldaBex{edition}DriverPipeTx", PipeDirection.InOut);
-var rx = new NamedPipeServerStream($"DaldaBex{edition}DriverPipeRx", PipeDirection.InOut);
-foreach (var pipe in new[] { tx, rx })
-{
-    pipe.WaitForConnection();
-    pipe.Write(Enumerable.Repeat((byte)1, 64).ToArray());
-    ReadReport(pipe);
-}
-Console.WriteLine("connected");
+NamedPipeServerStream tx = null;
 
+// Serves one service connection at a time, and the next one after a service restart.
 new Thread(() =>
 {
-    try
+    while (true)
     {
-        while (true)
+        using var input = new NamedPipeServerStream($"DaldaBex{edition}DriverPipeTx", PipeDirection.InOut);
+        using var rx = new NamedPipeServerStream($"DaldaBex{edition}DriverPipeRx", PipeDirection.InOut);
+        try
         {
-            byte[] report = ReadReport(rx);
-            int length = (report[5] << 8) | report[6];
-            var payload = new List<byte>(report.Skip(7).Take(length));
-            while (payload.Count < length)
+            foreach (var pipe in new[] { input, rx })
             {
-                payload.AddRange(ReadReport(rx).Skip(5).Take(length - payload.Count));
+                pipe.WaitForConnection();
+                pipe.Write(Enumerable.Repeat((byte)1, 64).ToArray());
+                ReadReport(pipe);
             }
-            Console.WriteLine($"< {Convert.ToHexString(report, 0, 4)} {report[4]:X2} {Convert.ToHexString(payload.ToArray())}");
+            tx = input;
+            Console.WriteLine("connected");
+            while (true)
+            {
+                byte[] report = ReadReport(rx);
+                int length = (report[5] << 8) | report[6];
+                var payload = new List<byte>(report.Skip(7).Take(length));
+                while (payload.Count < length)
+                {
+                    payload.AddRange(ReadReport(rx).Skip(5).Take(length - payload.Count));
+                }
+                Console.WriteLine($"< {Convert.ToHexString(report, 0, 4)} {report[4]:X2} {Convert.ToHexString(payload.ToArray())}");
+            }
         }
-    }
-    catch (EndOfStreamException)
-    {
-        Console.WriteLine("disconnected");
-        Environment.Exit(0);
+        catch (IOException)
+        {
+            tx = null;
+            Console.WriteLine("disconnected");
+        }
     }
 }) { IsBackground = true }.Start();
 
@@ -47,8 +54,9 @@ string line;
 while ((line = Console.ReadLine()) != null)
 {
     string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    if (parts.Length < 2)
+    if (parts.Length < 2 || tx == null)
     {
+        Console.WriteLine(tx == null ? "not connected" : "usage: <channel hex> <command hex> [payload hex]");
         continue;
     }
     byte[] channel = Convert.FromHexString(parts[0]);

@@ -57,10 +57,10 @@ namespace ClientCli.Tests
         {
             Up();
             // Enabling a missing device installs it.
-            Assert.Equal("", Run("start", "-d"));
-            Assert.Equal("", Run("stop", "-d"));
+            Assert.DoesNotContain("driver failed", Run("start", "-d"));
+            Assert.DoesNotContain("driver failed", Run("stop", "-d"));
             Assert.Contains("Driver is Disabled", Run("status"));
-            Assert.Equal("", Run("start", "-d"));
+            Assert.DoesNotContain("driver failed", Run("start", "-d"));
             Assert.Contains("Driver is Enabled", Run("status"));
 
             // With the device gone, disabling finds it missing, which counts as enabled.

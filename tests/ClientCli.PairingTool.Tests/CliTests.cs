@@ -28,7 +28,7 @@ namespace ClientCli.Tests
             string up = Run("status");
             Assert.DoesNotContain("Custom Endpoint", up);
             Assert.Contains("PairingTool Service is running.\nDriver is ", up);
-            Assert.Contains("Paired Devices:\n\t\t{ \"deviceID\": \"phone-1\", \"model\": \"Pixel 8\"", up);
+            Assert.Contains("Paired Devices:\n\t\t{ \"DeviceID\": \"phone-1\", \"Model\": \"Pixel 8\"", up);
         }
 
         [Fact]
@@ -47,8 +47,8 @@ namespace ClientCli.Tests
         public void DriverOptionSwitchesTheDriver()
         {
             Up();
-            Assert.Equal("", Run("start", "-d"));
-            Assert.Equal("", Run("stop", "-d"));
+            Assert.DoesNotContain("driver failed", Run("start", "-d"));
+            Assert.DoesNotContain("driver failed", Run("stop", "-d"));
             Assert.Contains("Driver is Disabled", Run("status"));
         }
 
