@@ -17,7 +17,6 @@ namespace Service.SecurityKeys
         private static readonly byte[] BroadcastChannel = { 0xFF, 0xFF, 0xFF, 0xFF };
         private const int KeepAliveIntervalMs = 100;
         private const int ResponseTimeoutMs = 30000;
-        private const byte ErrInvalidCommand = 0x01;
 
         private bool _waiting;
 
@@ -69,7 +68,7 @@ namespace Service.SecurityKeys
                     }
                     break;
                 default:
-                    Router.ResponseReady(this, new CtapHid(packet.ChannelId, CtapHidCommands.Error, new byte[] { ErrInvalidCommand }), taskId);
+                    Router.ResponseReady(this, new CtapHid(packet.ChannelId, CtapHidCommands.Error, new byte[] { (byte)CtapStatusCode.CTAP1_ERR_INVALID_COMMAND }), taskId);
                     break;
             }
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
@@ -9,9 +8,6 @@ namespace IxteVio.Utilities
 {
     public static class Utils
     {
-        /// <summary>
-        /// The service scripts sit in the Utils folder beside the assembly, as the CLI ships them.
-        /// </summary>
         private static string _currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
         /// <summary>
@@ -43,34 +39,18 @@ namespace IxteVio.Utilities
                 throw new Exception(response.message);
         }
 
+        /// <summary>
+        /// The service scripts sit in the Utils folder beside the assembly, as the CLI ships them and
+        /// runs them (ClientCli.Utils, linked from 003).
+        /// </summary>
         public static void StartService()
         {
-            StartProcess(Path.Combine(_currentDir, "Utils", "start-service.bat"));
+            ClientCli.Utils.StartProcess(Path.Combine(_currentDir, "Utils", "start-service.bat"));
         }
 
-        /// <summary>
-        /// Stops and then starts the service, each script run to its end.
-        /// </summary>
         public static void RestartService()
         {
-            StartProcess(Path.Combine(_currentDir, "Utils", "stop-service.bat"));
-            StartProcess(Path.Combine(_currentDir, "Utils", "start-service.bat"));
-        }
-
-        private static void StartProcess(string fileName)
-        {
-            var process = new Process
-            {
-                StartInfo = new ProcessStartInfo
-                {
-                    FileName = fileName,
-                    WindowStyle = ProcessWindowStyle.Hidden,
-                    CreateNoWindow = true
-                }
-            };
-
-            process.Start();
-            process.WaitForExit();
+            ClientCli.Utils.RestartService();
         }
     }
 }
