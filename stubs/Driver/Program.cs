@@ -1,8 +1,8 @@
 // Stand-in for the virtual FIDO HID driver. It serves the driver's two named pipes for one edition
-// (argument AccessKey or PairingTool), greets the service with 64 bytes of 1 on each (again after
-// each service restart), then frames
-// each CTAPHID message typed on standard input ("<channel hex> <command hex> <payload hex>") into
-// 64-byte reports on the Tx pipe, and prints each reply read from the Rx pipe the same way, after "< ".
+// (argument AccessKey or PairingTool) and greets the service with 64 bytes of 1 on each, again after
+// each service restart. Each CTAPHID message typed on standard input ("<channel hex> <command hex>
+// <payload hex>") goes framed into 64-byte reports on the Tx pipe; each reply read from the Rx pipe
+// is printed the same way, after "< ".
 using System;
 using System.Collections.Generic;
 using System.IO;
