@@ -110,9 +110,9 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The next reply, which must be a keepalive.
+        /// Waits for a keepalive (of the given status).
         /// </summary>
-        public string NextKeepAlive() => WaitFor(_driverLines, " BB ");
+        public string NextKeepAlive(string status = "") => WaitFor(_driverLines, " BB " + status);
 
         public void Dispose()
         {
@@ -239,7 +239,8 @@ namespace Security.Tests
             Assert.Equal("90000104", (string)request["Message"]);
             Assert.Equal(channel, (string)request["ChannelID"]);
             Assert.Equal(40, ((string)request["ProximityID"]).Length);
-            _service.NextKeepAlive();
+            // Once the phone has the request, the keepalives ask for the user there.
+            _service.NextKeepAlive("02");
             string answer = "00" + Convert.ToHexString(RandomNumberGenerator.GetBytes(70));
             JToken id = _service.Server.Call(HttpMethod.Get, "operator/pending?to=phone-1").Single()["id"];
             _service.Server.Call(HttpMethod.Post, $"operator/answer/{id}", new { data = $"90{answer.Length / 2:X4}{answer}" });

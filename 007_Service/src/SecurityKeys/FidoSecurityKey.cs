@@ -22,8 +22,12 @@ namespace Service.SecurityKeys
 
         protected ushort TaskID { get; private set; }
         protected byte[] ChannelId { get; private set; }
-        protected KeepAliveType KeepAliveType { get; set; } = KeepAliveType.ProcessPending;
         protected bool IsDelivered { get; set; }
+
+        /// <summary>
+        /// Processing until the request has reached the key, then waiting for the user there.
+        /// </summary>
+        protected KeepAliveType KeepAliveType => IsDelivered ? KeepAliveType.UpNeeded : KeepAliveType.ProcessPending;
 
         /// <summary>
         /// The authenticator info (hex CBOR) that the key last reported.
@@ -60,7 +64,7 @@ namespace Service.SecurityKeys
                     CtapHid response = OnAuthenticatorCommandReceived(PreProcessIncomingRequest(packet));
                     if (response.Command == CtapHidCommands.KeepAlive)
                     {
-                        WaitForResponse(response, taskId);
+                        WaitForResponse(taskId);
                     }
                     else
                     {
@@ -74,10 +78,10 @@ namespace Service.SecurityKeys
         }
 
         /// <summary>
-        /// Sends the keepalive every 100 ms until GetResponse has the answer, a newer request
+        /// Sends a keepalive every 100 ms until GetResponse has the answer, a newer request
         /// (a cancel too) takes the task id, or 30 s pass.
         /// </summary>
-        private void WaitForResponse(CtapHid keepAlive, ushort taskId)
+        private void WaitForResponse(ushort taskId)
         {
             _waiting = true;
             Task.Run(async () =>
@@ -92,7 +96,7 @@ namespace Service.SecurityKeys
                         Router.ResponseReady(this, response, taskId);
                         return;
                     }
-                    Router.ResponseReady(this, keepAlive, taskId);
+                    Router.ResponseReady(this, CtapHidUtils.MakeKeepAlivePacket(ChannelId, KeepAliveType), taskId);
                     await Task.Delay(KeepAliveIntervalMs);
                 }
                 if (taskId == TaskID)
