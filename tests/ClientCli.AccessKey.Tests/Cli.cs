@@ -25,6 +25,8 @@ namespace ClientCli.Tests
             // The driver calls run "cmd.exe" from driver/, which the stand-in provides.
             LanraLix.Constants.DriverScriptsPath = Path.Combine(Dir, "driver");
             Environment.SetEnvironmentVariable("PATH", LanraLix.Constants.DriverScriptsPath + ":" + Environment.GetEnvironmentVariable("PATH"));
+            // The services that the scripts start ping this machine, not the address the code names.
+            Environment.SetEnvironmentVariable("DALDABEX_PING_DESTINATION", "127.0.0.1");
         }
 
         protected Cli()
