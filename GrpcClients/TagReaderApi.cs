@@ -17,25 +17,20 @@ namespace GrpcClients
             public string[] Devices;
         }
 
-        private static int s_port = 8340;
-
-        public static void SetPort(int port)
-        {
-            s_port = port;
-        }
+        private const int Port = 8340;
 
         /// <summary>
         /// The id of the card placed on the reader.
         /// </summary>
         public static string Read()
         {
-            using var channel = GrpcChannel.ForAddress("http://127.0.0.1:" + s_port);
+            using var channel = GrpcChannel.ForAddress("http://127.0.0.1:" + Port);
             return new TagReader.TagReaderClient(channel).Read(new Empty()).Id;
         }
 
         public static ConnectedDevices[] GetStatus()
         {
-            using var channel = GrpcChannel.ForAddress("http://127.0.0.1:" + s_port);
+            using var channel = GrpcChannel.ForAddress("http://127.0.0.1:" + Port);
             StatusResponse rsp = new TagReader.TagReaderClient(channel).GetStatus(new Empty());
             return rsp.Apis.Select(a => new ConnectedDevices { ApiName = a.ApiName, Devices = a.Devices.ToArray() }).ToArray();
         }

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using GrpcClients;
 using Service.Configuration;
 using Xunit;
@@ -68,15 +66,9 @@ namespace ClientCli.Tests
         [Fact]
         public void ReadPrintsThePlacedCardOrTheError()
         {
-            // A free port, away from any other reader stand-in.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            TagReaderApi.SetPort(port);
             Assert.Contains("Error while reading tagID: ", Run("read"));
 
-            using Process reader = Reader(port);
+            using Process reader = Reader(8340);
             try
             {
                 WaitFor(() => Run("read").Contains("Read successed: 04A1B2C3D4"));
