@@ -82,10 +82,6 @@ namespace Service.SecurityKeys
                 _offlineAccess = response.OfflineAccess;
                 Logger.Log.Info($"[AccessKeySecurityKey] Offline access: {_offlineAccess}");
             }
-            if (response.MsgResponse == null)
-            {
-                return CtapHidUtils.MakeCborResponse(CtapStatusCode.ERR_OTHER, ChannelId);
-            }
             _credentialsSync.SyncDatabase();
             return new CtapHid(ChannelId, CtapHidCommands.Cbor, Convert.FromHexString(response.MsgResponse));
         }

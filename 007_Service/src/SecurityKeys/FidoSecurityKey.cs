@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
@@ -89,7 +90,16 @@ namespace Service.SecurityKeys
                 var watch = Stopwatch.StartNew();
                 while (taskId == TaskID && watch.ElapsedMilliseconds < ResponseTimeoutMs)
                 {
-                    CtapHid response = GetResponse();
+                    CtapHid response;
+                    try
+                    {
+                        response = GetResponse();
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log.Error($"[FidoSecurityKey] Bad answer from the key: {e.Message}");
+                        response = CtapHidUtils.MakeCborResponse(CtapStatusCode.ERR_OTHER, ChannelId);
+                    }
                     if (response != null)
                     {
                         _waiting = false;
