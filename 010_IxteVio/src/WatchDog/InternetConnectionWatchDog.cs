@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace IxteVio.WatchDog
 {
@@ -7,50 +6,32 @@ namespace IxteVio.WatchDog
     /// Polls the internet connection: when it is lost the app shows NoInternet, and once it is back
     /// the app is initialized again.
     /// </summary>
-    public class InternetConnectionWatchDog
+    public class InternetConnectionWatchDog : PollingWatchDog
     {
-        private const int INTERVAL_MS = 5000;
-        private readonly Thread _thread;
-
-        public InternetConnectionWatchDog()
-        {
-            _thread = new Thread(Watch);
-            _thread.IsBackground = true;
-        }
-
-        public void Start()
-        {
-            _thread.Start();
-        }
-
         /// <summary>
         /// A disabled driver stays Deactive, as Global.Init checks the driver before the internet.
         /// </summary>
-        private void Watch()
+        protected override void Check()
         {
-            while (true)
+            bool isConnected = Service.Utilities.Utils.IsConnectedToInternet();
+            if (!isConnected)
             {
-                Thread.Sleep(INTERVAL_MS);
-                bool isConnected = Service.Utilities.Utils.IsConnectedToInternet();
-                if (!isConnected)
+                if (Global.Status != ApplicationStatus.NoInternet && Global.Status != ApplicationStatus.Deactive)
                 {
-                    if (Global.Status != ApplicationStatus.NoInternet && Global.Status != ApplicationStatus.Deactive)
-                    {
-                        Logger.Log.Info("[InternetConnectionWatchDog.Watch] Internet connection lost.");
-                        Global.Status = ApplicationStatus.NoInternet;
-                    }
+                    Logger.Log.Info("[InternetConnectionWatchDog.Check] Internet connection lost.");
+                    Global.Status = ApplicationStatus.NoInternet;
                 }
-                else if (Global.Status == ApplicationStatus.NoInternet)
+            }
+            else if (Global.Status == ApplicationStatus.NoInternet)
+            {
+                Logger.Log.Info("[InternetConnectionWatchDog.Check] Internet connection is back.");
+                try
                 {
-                    Logger.Log.Info("[InternetConnectionWatchDog.Watch] Internet connection is back.");
-                    try
-                    {
-                        Global.Init();
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Log.Error("[InternetConnectionWatchDog.Watch] Error while initializing: " + ex.Message);
-                    }
+                    Global.Init();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log.Error("[InternetConnectionWatchDog.Check] Error while initializing: " + ex.Message);
                 }
             }
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using GrpcClients;
 
 namespace IxteVio.WatchDog
@@ -8,43 +7,25 @@ namespace IxteVio.WatchDog
     /// Polls the service: when it does not answer, the main window warns and offers to start it;
     /// when its config has changed, the app takes the new one.
     /// </summary>
-    public class ServiceWatchDog
+    public class ServiceWatchDog : PollingWatchDog
     {
-        private const int INTERVAL_MS = 5000;
-        private readonly Thread _thread;
-
-        public ServiceWatchDog()
-        {
-            _thread = new Thread(Watch);
-            _thread.IsBackground = true;
-        }
-
-        public void Start()
-        {
-            _thread.Start();
-        }
-
         /// <summary>
         /// The warning is modal, so the next poll waits until the user has answered it.
         /// </summary>
-        private void Watch()
+        protected override void Check()
         {
-            while (true)
+            ServiceManagerConfig config;
+            try
             {
-                Thread.Sleep(INTERVAL_MS);
-                ServiceManagerConfig config;
-                try
-                {
-                    config = ServiceManagerGrpcApi.GetConfig();
-                }
-                catch (Exception ex)
-                {
-                    Logger.Log.Error("[ServiceWatchDog.Watch] Service is not reachable: " + ex.Message);
-                    MainWindow.ShowServiceWarn();
-                    continue;
-                }
-                Global.UpdateConfig(config);
+                config = ServiceManagerGrpcApi.GetConfig();
             }
+            catch (Exception ex)
+            {
+                Logger.Log.Error("[ServiceWatchDog.Check] Service is not reachable: " + ex.Message);
+                MainWindow.ShowServiceWarn();
+                return;
+            }
+            Global.UpdateConfig(config);
         }
     }
 }
