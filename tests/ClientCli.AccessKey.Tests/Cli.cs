@@ -86,6 +86,25 @@ namespace ClientCli.Tests
             Assert.True(done());
         }
 
+        /// <summary>
+        /// Both editions read the card the same way; each runs this through its own CommandParser.
+        /// </summary>
+        [Fact]
+        public void ReadPrintsThePlacedCardOrTheError()
+        {
+            Assert.Contains("Error while reading tagID: ", Run("read"));
+
+            using Process reader = Reader(8340);
+            try
+            {
+                WaitFor(() => Run("read").Contains("Read successed: 04A1B2C3D4"));
+            }
+            finally
+            {
+                reader.Kill();
+            }
+        }
+
         public virtual void Dispose()
         {
             _app?.StopAsync().Wait();

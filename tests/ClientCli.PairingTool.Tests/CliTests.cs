@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using GrpcClients;
 using Service.Configuration;
 using Xunit;
@@ -61,22 +60,6 @@ namespace ClientCli.Tests
 
             Run("dev-mode", "-d", "-a", "http://127.0.0.1:9/v2");
             Assert.Equal(("https://idmp.example/v2", null), (Config.Load().Dev.ServerAddress, Config.Load().Dev.Offline));
-        }
-
-        [Fact]
-        public void ReadPrintsThePlacedCardOrTheError()
-        {
-            Assert.Contains("Error while reading tagID: ", Run("read"));
-
-            using Process reader = Reader(8340);
-            try
-            {
-                WaitFor(() => Run("read").Contains("Read successed: 04A1B2C3D4"));
-            }
-            finally
-            {
-                reader.Kill();
-            }
         }
 
         [Fact]
