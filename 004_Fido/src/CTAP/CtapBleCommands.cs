@@ -11,7 +11,7 @@ namespace Fido.CTAP
         Ping = 0x81,
         Cbor = 0x90,
         /// <summary>
-        /// Cancel, Error and KeepAlive differ from CtapHidCommands, so the two enums are not
+        /// Cancel and KeepAlive differ from CtapHidCommands, so the two enums are not
         /// interchangeable.
         /// </summary>
         Cancel = 0xBE,

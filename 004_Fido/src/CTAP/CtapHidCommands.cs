@@ -10,7 +10,7 @@ namespace Fido.CTAP
         Ping = 0x81,
         Cbor = 0x90,
         /// <summary>
-        /// Cancel, Error and KeepAlive differ from the Bluetooth values; pick the enum by
+        /// Cancel and KeepAlive differ from the Bluetooth values; pick the enum by
         /// transport.
         /// </summary>
         Cancel = 0x91,
