@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 edition=${1:-AccessKey}
 export DALDABEX_PING_DESTINATION=127.0.0.1
-node stubs/server/server.js 8443 > install/server.log 2>&1 &
+node stubs/server/server.js 8443 install/server.json > install/server.log 2>&1 &
 server=$!
 cd "install/$edition"
 trap './ClientCli stop > /dev/null; [ "$edition" = PairingTool ] || ./ClientCli stop -r > /dev/null; kill $server' EXIT

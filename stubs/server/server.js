@@ -1,9 +1,12 @@
 // Stand-in for the vendor server: the AccessKey REST API, the SmartPhone REST API with pairing and
 // update downloads, and the socket.io relay between the PairingTool service and the phone.
-// Plain HTTP on 127.0.0.1:<port> (node server.js [port], or PORT; default 8443); point the programs
-// at it with dev-mode (Config.Dev.ServerAddress = http://127.0.0.1:<port>). A /v2 path prefix is ignored.
+// Plain HTTP on 127.0.0.1:<port> (node server.js [port [state file]], or PORT; default 8443); point
+// the programs at it with dev-mode (Config.Dev.ServerAddress = http://127.0.0.1:<port>). A /v2 path
+// prefix is ignored.
 // It keeps what it is sent and answers from that. CTAP answers (the cloud key's and the phone's)
 // come from whoever drives the operator endpoints: a person with curl, or a test.
+// Given a state file, it keeps there the registered apps, their paired phones and the version, loads
+// them at start and saves them on each change; without one, all stays in memory.
 //
 // Apps send "Authorization: Bearer <token>" (the token from init / config.xml).
 // AccessKey (token must come from init):
@@ -40,10 +43,12 @@
 'use strict';
 const http = require('http');
 const crypto = require('crypto');
+const fs = require('fs');
 const { Server } = require('socket.io');
 
 const port = Number(process.argv[2] || process.env.PORT || 8443);
-const apps = {};            // token -> {appId, token, publicKey, privateKey}
+const stateFile = process.argv[3];
+const apps = {};            // token -> {appId, token, publicKey, privateKey (PEM)}
 const devices = {};         // token -> paired phones, oldest first
 const codes = {};           // pairing code -> {link, token}
 const pending = {};         // id -> {info, answer(body)}
@@ -55,6 +60,16 @@ const logins = {};          // access token -> {access_token, refresh_token, use
 let version = null;
 let installer = null;
 let nextId = 1;
+if (stateFile && fs.existsSync(stateFile)) {
+    const state = JSON.parse(fs.readFileSync(stateFile));
+    Object.assign(apps, state.apps);
+    Object.assign(devices, state.devices);
+    version = state.version;
+}
+
+function save() {
+    if (stateFile) fs.writeFileSync(stateFile, JSON.stringify({ apps, devices, version }));
+}
 
 function send(res, status, body, type = 'application/json') {
     res.writeHead(status, { 'Content-Type': type });
@@ -85,7 +100,8 @@ function handle(req, res, body) {
             token: crypto.randomBytes(32).toString('hex'),
             publicKey: keys.publicKey.export({ type: 'spki', format: 'der' }).toString('base64')
         };
-        apps[app.token] = { ...app, privateKey: keys.privateKey };
+        apps[app.token] = { ...app, privateKey: keys.privateKey.export({ type: 'pkcs8', format: 'pem' }) };
+        save();
         return send(res, 200, app);
     }
     if (path.startsWith('/accesskey/') && !apps[token]) return send(res, 401, { error: 'unknown token' });
@@ -128,6 +144,7 @@ function handle(req, res, body) {
         const { Id, Model, Name } = json();
         const device = { Id, Model, Name, PairedTime: new Date().toISOString() };
         (devices[code.token] = devices[code.token] || []).push(device);
+        save();
         return send(res, 200, device);
     }
     const paired = devices[token] || [];
@@ -182,6 +199,7 @@ function handle(req, res, body) {
     if (route === 'GET /operator/logins') return send(res, 200, Object.values(logins));
     if (route === 'PUT /operator/version') {
         version = json().version;
+        save();
         return send(res, 200, { version });
     }
     if (route === 'PUT /operator/installer') {
