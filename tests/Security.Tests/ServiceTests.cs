@@ -194,13 +194,17 @@ namespace Security.Tests
             byte[] authData = assertion[2].GetByteString();
             Assert.True(credentialKey.VerifyData(authData.Concat(clientDataHash).ToArray(), assertion[3].GetByteString(), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
             Assert.Contains(Model<OfflineLog>.FindAll(), log => log.CredID == credential.Id && log.DeviceID == RunningService.Card);
+            // More than one sync batch (30) waits: every row must reach the server.
+            long last = Model<OfflineLog>.FindAll().Max(l => l.ID);
+            for (long id = last + 1; id <= last + 34; id++)
+                Model<OfflineLog>.Insert(new OfflineLog { ID = id, Time = DateTime.UtcNow.ToString("o"), CredID = credential.Id, RPId = OfflineStore.RpId, RPName = "rp", UserId = "u", UserName = "u", UserDisplayName = "u", DeviceID = RunningService.Card, Token = "t" + id });
 
             Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.Address, "online").success);
             _service.WaitFor("Network status changed: Connected");
             for (int i = 0; i < 100 && (Model<OfflineLog>.FindAll().Count > 0 || Credential.FindById(credential.Id).SignCount != "7"); i++)
                 System.Threading.Thread.Sleep(100);
             Assert.Empty(Model<OfflineLog>.FindAll());
-            Assert.Contains(_service.Server.Call(HttpMethod.Get, "operator/offline-logs"), log => (string)log["credentialId"] == credential.Id);
+            Assert.Equal(35, _service.Server.Call(HttpMethod.Get, "operator/offline-logs").Count(log => (string)log["credentialId"] == credential.Id));
             Assert.Equal("7", Credential.FindById(credential.Id).SignCount);
             for (int i = 0; i < 50 && SecurityKey.FindByDeviceID(RunningService.Card).MaxAttempts != "9"; i++)
                 System.Threading.Thread.Sleep(100);

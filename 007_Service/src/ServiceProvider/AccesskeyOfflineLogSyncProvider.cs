@@ -17,7 +17,7 @@ namespace Service.ServiceProvider
         private ServerApi.AccessKey.AccessKeyApi api;
 
         /// <summary>
-        /// Upper bound on the ids read per attempt; see the loop in SyncOfflineLogs.
+        /// Upper bound on the rows sent per attempt; see SyncOfflineLogs.
         /// </summary>
         private int MAX_NUMBER_OF_LOGS_IN_SYNC_ATTEMPT = 30;
 
@@ -126,8 +126,8 @@ namespace Service.ServiceProvider
 
         private bool SyncOfflineLogs()
         {
-            // Count of rows only; which rows get sent depends on their ids, not on this count.
-            int noOfLogsInDatabase = DB.Model.Model<DB.Model.OfflineLog>.FindAll().Count;
+            List<DB.Model.OfflineLog> logsInDatabase = DB.Model.Model<DB.Model.OfflineLog>.FindAll();
+            int noOfLogsInDatabase = logsInDatabase.Count;
             int noOfLogsToSend = MAX_NUMBER_OF_LOGS_IN_SYNC_ATTEMPT;
 
             if (noOfLogsInDatabase < MAX_NUMBER_OF_LOGS_IN_SYNC_ATTEMPT)
@@ -136,11 +136,9 @@ namespace Service.ServiceProvider
             }
 
             List<Dictionary<string, object>> logList = new List<Dictionary<string, object>>();
-            // Looks up ids noOfLogsToSend down to 0 inclusive, so at most 31 ids are tried; ids
-            // that are missing are skipped.
-            for (var i = noOfLogsToSend; i >= 0; i--)
+            List<DB.Model.OfflineLog> logsToSend = logsInDatabase.GetRange(0, noOfLogsToSend);
+            foreach (DB.Model.OfflineLog offlineLog in logsToSend)
             {
-                DB.Model.OfflineLog offlineLog = DB.Model.Model<DB.Model.OfflineLog>.FindById(i.ToString());
                 if (offlineLog != null)
                 {
                     Dictionary<string, object> log = new Dictionary<string, object>
@@ -180,23 +178,21 @@ namespace Service.ServiceProvider
 
             if (offlineLogsSent)
             {
-                // Rows are removed only after the server accepts them, using the same id range
-                // that was read.
-                RemoveSyncedLogsFromDatabase(noOfLogsToSend);
+                // Rows are removed only after the server accepts them: exactly the rows that were sent.
+                RemoveSyncedLogsFromDatabase(logsToSend);
             }
 
             return offlineLogsSent;
         }
 
-        private void RemoveSyncedLogsFromDatabase(int numberOfLogsToRemove)
+        private void RemoveSyncedLogsFromDatabase(List<DB.Model.OfflineLog> logsToRemove)
         {
             try
             {
-                // Same id range as the send loop; a failed delete stops the rest and is only
-                // logged, so those rows will be sent again.
-                for(var i = numberOfLogsToRemove; i >= 0; i--)
+                // A failed delete stops the rest and is only logged, so those rows will be sent again.
+                foreach (DB.Model.OfflineLog offlineLog in logsToRemove)
                 {
-                    DB.Model.Model<DB.Model.OfflineLog>.Delete(i.ToString());
+                    DB.Model.Model<DB.Model.OfflineLog>.Delete(offlineLog.ID.ToString());
                 }
 
             } catch (Exception e)
