@@ -139,33 +139,30 @@ namespace Service.ServiceProvider
             List<DB.Model.OfflineLog> logsToSend = logsInDatabase.GetRange(0, noOfLogsToSend);
             foreach (DB.Model.OfflineLog offlineLog in logsToSend)
             {
-                if (offlineLog != null)
+                Dictionary<string, object> log = new Dictionary<string, object>
                 {
-                    Dictionary<string, object> log = new Dictionary<string, object>
+                    { "credentialId", offlineLog.CredID.ToString() },
                     {
-                        { "credentialId", offlineLog.CredID.ToString() },
+                        "rpInfo", new Dictionary<string, object>
                         {
-                            "rpInfo", new Dictionary<string, object>
-                            {
-                                { "id", offlineLog.RPId.ToString() },
-                                { "name", offlineLog.RPName.ToString() }
-                            }
-                        },
+                            { "id", offlineLog.RPId.ToString() },
+                            { "name", offlineLog.RPName.ToString() }
+                        }
+                    },
+                    {
+                        "userInfo", new Dictionary<string, object>
                         {
-                            "userInfo", new Dictionary<string, object>
-                            {
-                                { "id", offlineLog.UserId.ToString() },
-                                { "name", offlineLog.UserName.ToString() },
-                                { "displayName", offlineLog.UserDisplayName.ToString() }
-                            }
-                        },
-                        { "deviceId", offlineLog.DeviceID.ToString() },
-                        { "createdAt", offlineLog.Time.ToString() },
-                        { "token", offlineLog.Token.ToString() }
-                    };
+                            { "id", offlineLog.UserId.ToString() },
+                            { "name", offlineLog.UserName.ToString() },
+                            { "displayName", offlineLog.UserDisplayName.ToString() }
+                        }
+                    },
+                    { "deviceId", offlineLog.DeviceID.ToString() },
+                    { "createdAt", offlineLog.Time.ToString() },
+                    { "token", offlineLog.Token.ToString() }
+                };
 
-                    logList.Add(log);
-                }
+                logList.Add(log);
             }
 
             Dictionary<string, object> offlineLogs = new Dictionary<string, object>
