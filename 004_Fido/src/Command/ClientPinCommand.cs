@@ -56,6 +56,10 @@ namespace Fido.Command
                     return GetRetries();
                 case ClientPinSubCommand.GetKeyAgreement:
                     return GetKeyAgreement();
+                case ClientPinSubCommand.SetPin:
+                    return SetPin();
+                case ClientPinSubCommand.ChangePin:
+                    return ChangePin();
                 case ClientPinSubCommand.GetPinToken:
                     return GetPinToken();
                 default:
@@ -289,6 +293,8 @@ namespace Fido.Command
                 // This should never exceed the limit
                 retries--;
                 securityKey.Retries = retries.ToString();
+                securityKey.SyncRequired = true;
+                securityKey.Save();
 
                 if (retries <= 0)
                 {
@@ -391,7 +397,7 @@ namespace Fido.Command
         {
             if (pinHashEnc == null)
             {
-                return false;
+                throw new CTAPException(CtapStatusCode.CTAP2_ERR_MISSING_PARAMETER);
             }
             if (keyAgreement == null)
             {
