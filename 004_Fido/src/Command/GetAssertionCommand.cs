@@ -60,8 +60,7 @@ namespace Fido.Command
                 }
                 if(allowList != null)
                 {
-                    string credentialId = Utils.ByteArrayToString(allowList[0].Id);
-                    if (credential.Id.ToLower() != credentialId.ToLower())
+                    if (!allowList.Any(descriptor => credential.Id.ToLower() == Utils.ByteArrayToString(descriptor.Id).ToLower()))
                     {
                         return false;
                     }
@@ -103,8 +102,7 @@ namespace Fido.Command
 
             if(allowList != null)
             {
-                string credentialId = Utils.ByteArrayToString(allowList[0].Id);
-                if (credential.Id.ToLower() != credentialId.ToLower())
+                if (!allowList.Any(descriptor => credential.Id.ToLower() == Utils.ByteArrayToString(descriptor.Id).ToLower()))
                 {
                     throw new CTAPException(CtapStatusCode.CTAP2_ERR_NO_CREDENTIALS);
                 }
@@ -384,7 +382,8 @@ namespace Fido.Command
             }
             else if (options != null && options.ContainsKey("uv") && options["uv"])
             {
-                uv = 1;
+                // Without a PIN nothing verifies the user, whatever the options ask
+                uv = 0;
             }
 
             byte flags = (byte) Utils.ByteArrayToInteger(new byte[] { ed, at, 0, 0, 0, uv, 0, up });
@@ -408,7 +407,8 @@ namespace Fido.Command
             }
             else if (options != null && options.ContainsKey("uv") && options["uv"])
             {
-                saltToUse = salt.Skip(32).ToArray();
+                // Without a PIN nothing verifies the user, whatever the options ask
+                saltToUse = salt.Take(32).ToArray();
             }
             else
             {
@@ -459,7 +459,7 @@ namespace Fido.Command
             {
                 return false;
             }
-            HMACSHA256 hmac = new HMACSHA256(Utils.StringToByteArray(pinToken));
+            using HMACSHA256 hmac = new HMACSHA256(Utils.StringToByteArray(pinToken));
             byte[] validHash = hmac.ComputeHash(clientDataHash).Take(16).ToArray();
 
             return pinAuth.SequenceEqual(validHash);
