@@ -152,14 +152,17 @@ namespace Encryption
 
         public byte[] GenerateSharedSecret( string publicKey)
         {
-            ECDiffieHellman otherPpartyDH = ECDiffieHellman.Create(GetECDsaParams(publicKey));
+            using ECDiffieHellman otherPpartyDH = ECDiffieHellman.Create(GetECDsaParams(publicKey));
             ECDiffieHellman ourDH;
             if (_isCng)
                 ourDH = ECDiffieHellman.Create(_ecdsaCng.ExportParameters(true));
             else
                 ourDH = ECDiffieHellman.Create(_ecdsa.ExportParameters(true));
 
-            _secret = ourDH.DeriveKeyFromHash(otherPpartyDH.PublicKey, HashAlgorithmName.SHA256);
+            using (ourDH)
+            {
+                _secret = ourDH.DeriveKeyFromHash(otherPpartyDH.PublicKey, HashAlgorithmName.SHA256);
+            }
             return _secret;
         }
 
