@@ -14,20 +14,20 @@ namespace IxteVio
         public string BarText
         {
             get { return _barText; }
-            set { _barText = value; OnPropertyChanged("barText"); }
+            set { _barText = value; OnPropertyChanged("BarText"); }
         }
 
         private string _message;
         public string Message
         {
             get { return _message; }
-            set { _message = value; OnPropertyChanged("message"); }
+            set { _message = value; OnPropertyChanged("Message"); }
         }
         private string _msgColor;
         public string MsgColor
         {
             get { return _msgColor; }
-            set { _msgColor = value; OnPropertyChanged("msgColor"); }
+            set { _msgColor = value; OnPropertyChanged("MsgColor"); }
         }
 
         private FlowDirection _flowDirection;
