@@ -70,7 +70,7 @@ namespace IxteVio.Windows
             InitializeComponent();
             BarText = " ⚠️" + title;
             Message = questionStr;
-            MsgColor = questionStr;
+            MsgColor = "Red";
 
             // Only Yes is highlighted and focused, so Enter confirms. This window has no arrow-key
             // handling, so the highlight never moves to No.
