@@ -250,7 +250,7 @@ namespace IxteVio.Pages
                 if (image == null)
                 {
                     // Reload state: the button is enabled and polling is not restarted.
-                    QRCodeImage.Source = new BitmapImage(new Uri(@"pack://application:,,/Resources/refresh2.png"));
+                    QRCodeImage.Source = new BitmapImage(new Uri(@"pack://application:,,,/IxteVio;component/Resources/refresh2.png"));
                     reloadBtn.IsEnabled = true;
                 }
                 else
@@ -281,7 +281,7 @@ namespace IxteVio.Pages
             // responsive.
             Dispatcher.Invoke(() =>
             {
-                QRCodeImage.Source = new BitmapImage(new Uri(@"pack://application:,,/Resources/indicator.gif"));
+                QRCodeImage.Source = new BitmapImage(new Uri(@"pack://application:,,,/IxteVio;component/Resources/indicator.gif"));
                 reloadBtn.IsEnabled = false;
             });
 
