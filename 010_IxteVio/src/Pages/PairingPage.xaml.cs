@@ -270,9 +270,17 @@ namespace IxteVio.Pages
 
         private void ReloadQRImage()
         {
-            var qrUrl = UpdateQR();
-            var qrImage = MakeQRImage(qrUrl);
-            ShowQR(qrImage);
+            try
+            {
+                var qrUrl = UpdateQR();
+                var qrImage = MakeQRImage(qrUrl);
+                ShowQR(qrImage);
+            }
+            catch (Exception exp)
+            {
+                Log.Error("[PairingPage.ReloadQRImage] Can't get a new QR code " + exp.Message);
+                ShowReleadBtn();
+            }
         }
 
         private void ReloadQrBtnClick(object sender, RoutedEventArgs e)
