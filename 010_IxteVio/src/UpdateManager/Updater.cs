@@ -23,7 +23,7 @@ namespace IxteVio.UpdateManager
         {
             var setupBin = "setup.exe";
             var path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            if (!File.Exists(setupBin))
+            if (!File.Exists(Path.Combine(path, setupBin)))
                 throw new Exception($"File {setupBin} not found!");
 
             Process cmd = new Process();
