@@ -26,7 +26,7 @@ namespace IxteVio.UpdateManager
             if (!File.Exists(Path.Combine(path, setupBin)))
                 throw new Exception($"File {setupBin} not found!");
 
-            Process cmd = new Process();
+            using Process cmd = new Process();
             cmd.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             cmd.StartInfo.RedirectStandardInput = true;
             cmd.StartInfo.UseShellExecute = false;
