@@ -147,7 +147,8 @@ namespace IxteVio
         }
         public static void DisableDriver()
         {
-            Logout();
+            if (!LaunchedAsSecondWindow)
+                Logout();
             //------Exit Pairing tool service------.
             Utilities.Utils.DisableDriver();
             Status = ApplicationStatus.Deactive;
