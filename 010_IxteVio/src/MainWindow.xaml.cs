@@ -200,7 +200,14 @@ namespace IxteVio
         private void WindowClosed(object sender, EventArgs e)
         {
             Logger.Log.Info("[MainWindow.WindowClosed] Closing window");
-            Global.Logout();
+            try
+            {
+                Global.Logout();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log.Error($"[MainWindow.WindowClosed] Error while logging out: {ex.Message}");
+            }
         }
 
         public static void GoBack()
