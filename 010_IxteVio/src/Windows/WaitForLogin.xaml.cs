@@ -24,6 +24,11 @@ namespace IxteVio.Windows
             Top = Application.Current.MainWindow.Top + (Application.Current.MainWindow.Height - ActualHeight) / 2.0;
         }
 
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
+        }
+
         private void SkipBtn_Click(object sender, RoutedEventArgs e)
         {
             Close();
