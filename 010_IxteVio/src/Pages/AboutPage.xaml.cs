@@ -17,8 +17,8 @@ namespace IxteVio.Pages
     {
         public About()
         {
-            // The handler is attached before InitializeComponent and never detached, so each About
-            // instance keeps listening for status changes.
+            // The handler is attached before InitializeComponent and detached when the page
+            // unloads.
             Global.ApplicationStatusChangedEventHandler += this.OnApplicationStatusChanged;
             InitializeComponent();
 
@@ -40,6 +40,11 @@ namespace IxteVio.Pages
                 indicatorImage.Visibility = Visibility.Visible;
             }
           
+        }
+
+        private void PageUnloaded(object sender, RoutedEventArgs e)
+        {
+            Global.ApplicationStatusChangedEventHandler -= this.OnApplicationStatusChanged;
         }
 
         private void UpdateButtonStatus(string btnText, bool isLoadingVisible)
