@@ -18,8 +18,8 @@ namespace IxteVio.Pages
         /// </summary>
         public SettingsPage()
         {
-            // This subscription is never removed in the shown code, so each page instance stays
-            // referenced by Global for as long as the event lives.
+            // PageUnloaded removes this subscription, so Global no longer references the page once
+            // it is left.
             Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
 
             InitializeComponent();
@@ -27,6 +27,11 @@ namespace IxteVio.Pages
             // Runs after InitializeComponent so AdminBtn and both icons exist before their text
             // and visibility are set.
             UpdateLoginText();
+        }
+
+        private void PageUnloaded(object sender, RoutedEventArgs e)
+        {
+            Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
         }
 
         /// <summary>
