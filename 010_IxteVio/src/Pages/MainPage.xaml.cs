@@ -11,9 +11,8 @@ namespace IxteVio.Pages
     public partial class MainPage : Page
     {
         /// <summary>
-        /// Subscribes to static Global events before the page exists, so the static event holds
-        /// this page alive until the finalizer unsubscribes it. The finalizer cannot run while that
-        /// subscription holds the page.
+        /// Subscribes to static Global events before the page exists; PageUnloaded unsubscribes
+        /// and PageLoaded subscribes again, so the static events hold the page only while shown.
         /// </summary>
         public MainPage()
         {
@@ -182,6 +181,13 @@ namespace IxteVio.Pages
         /// </summary>
         private void PageLoaded(object sender, RoutedEventArgs e)
         {
+            // -= first, so the constructor's subscriptions are not doubled.
+            Global.PairedDeviceChangedEventHandler -= OnPairedDeviceChanged;
+            Global.PairedDeviceChangedEventHandler += OnPairedDeviceChanged;
+            Global.GlobalConfigChangedEventHandler -= OnGlobalConfigChanged;
+            Global.GlobalConfigChangedEventHandler += OnGlobalConfigChanged;
+            Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
+            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
             UpdateToggleButton();
             UpdateApplicationStatusText();
             CheckPCName();
@@ -294,16 +300,13 @@ namespace IxteVio.Pages
             }
         }
 
-        /// <summary>
-        /// Runs only after the page is unreachable. The static subscriptions made in the
-        /// constructor keep it reachable, and OnGlobalConfigChanged is not removed here.
-        /// </summary>
-        ~MainPage()
+        private void PageUnloaded(object sender, RoutedEventArgs e)
         {
             // remove the event handlers.
             Logger.Log.Info("Page distroctor");
             Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
             Global.PairedDeviceChangedEventHandler -= OnPairedDeviceChanged;
+            Global.GlobalConfigChangedEventHandler -= OnGlobalConfigChanged;
         }
     }
 }
