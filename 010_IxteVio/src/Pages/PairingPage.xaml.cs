@@ -79,6 +79,9 @@ namespace IxteVio.Pages
 
         private void PageLoaded(object sender, RoutedEventArgs e)
         {
+            // -= first, so the constructor's subscription is not doubled.
+            MainWindow.PageChangedEventHandler -= OnPageChanged;
+            MainWindow.PageChangedEventHandler += OnPageChanged;
             // Network calls run off the UI thread. Polling is started only by ShowQR, after
             // lastDevice is known, so an earlier pairing is not mistaken for a new one.
             Task.Run(() =>
@@ -109,6 +112,11 @@ namespace IxteVio.Pages
 
                 ReloadQRImage();
             });
+        }
+
+        private void PageUnloaded(object sender, RoutedEventArgs e)
+        {
+            MainWindow.PageChangedEventHandler -= OnPageChanged;
         }
 
         private void PoolingForPair(Object source, System.Timers.ElapsedEventArgs e)
