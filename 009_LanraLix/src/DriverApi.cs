@@ -110,6 +110,10 @@ namespace LanraLix
             {
                 if (reconnect)
                 {
+                    // The failed pass's pipes are closed before both are rebuilt below.
+                    _inputPipe.Close();
+                    _outputPipe.Close();
+
                     if (!IsInstalled())
                     {
                         Install();
@@ -366,7 +370,7 @@ namespace LanraLix
         /// </summary>
         private bool IsInstalled()
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -393,7 +397,7 @@ namespace LanraLix
         /// </summary>
         public bool IsEnable()
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
