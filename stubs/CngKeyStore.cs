@@ -37,7 +37,7 @@ namespace System.Security.Cryptography
         public CngKeyCreationOptions KeyCreationOptions { get; set; }
     }
 
-    internal sealed class CngKey
+    internal sealed class CngKey : IDisposable
     {
         internal AsymmetricAlgorithm Key { get; }
 
@@ -80,6 +80,11 @@ namespace System.Security.Cryptography
             File.WriteAllLines(PathOf(keyName), new[] { algorithm.Algorithm, Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
             return new CngKey(key);
         }
+
+        public void Dispose()
+        {
+            Key.Dispose();
+        }
     }
 
     internal sealed class ECDsaCng
@@ -97,7 +102,7 @@ namespace System.Security.Cryptography
         }
     }
 
-    internal sealed class RSACng
+    internal sealed class RSACng : IDisposable
     {
         private readonly RSA _rsa;
 
@@ -114,6 +119,11 @@ namespace System.Security.Cryptography
         public byte[] Decrypt(byte[] data, RSAEncryptionPadding padding)
         {
             return _rsa.Decrypt(data, padding);
+        }
+
+        public void Dispose()
+        {
+            _rsa.Dispose();
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace Encryption
 {
-    public class RSACrypto
+    public class RSACrypto : IDisposable
     {
         public const string KEY_NAME = "com.daldabex.accesskey.default.rsa";//default name of the key
         CngKey _key;
@@ -44,6 +44,12 @@ namespace Encryption
             byte[] data = Convert.FromBase64String(base64EncodedData);
             byte[] cipherText = _rsa.Decrypt(data, RSAEncryptionPadding.Pkcs1);
             return Encoding.ASCII.GetString(cipherText);
+        }
+
+        public void Dispose()
+        {
+            _rsa.Dispose();
+            _key.Dispose();
         }
     }
 }

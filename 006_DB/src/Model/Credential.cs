@@ -58,7 +58,7 @@ namespace DB.Model
 			if (Id == null || PrivateKey == null)
 				return;
 
-			RSACrypto rsaCrypto = new RSACrypto();
+			using RSACrypto rsaCrypto = new RSACrypto();
 			PrivateKey = rsaCrypto.Encrypt(PrivateKey);
 		}
 
@@ -67,7 +67,7 @@ namespace DB.Model
 			if (Id == null || PrivateKey == null)
 				return;
 
-			RSACrypto rsaCrypto = new RSACrypto();
+			using RSACrypto rsaCrypto = new RSACrypto();
 			PrivateKey = rsaCrypto.Decrypt(PrivateKey);
 		}
 	}
