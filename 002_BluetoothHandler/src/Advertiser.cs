@@ -17,6 +17,7 @@ namespace BluetoothHandler
         private string _advertisingData;
         public BluetoothLEManufacturerData manufacturerData = new BluetoothLEManufacturerData();
         private BluetoothLEAdvertisementPublisher publisher = new BluetoothLEAdvertisementPublisher();
+        private readonly object _lock = new object();
 
         public Advertiser()
         {
@@ -33,10 +34,13 @@ namespace BluetoothHandler
         /// </summary>
         private void OnAdvertisingTimeExceeded(Object sender, EventArgs args)
         {
-            _advertisingWatchDogTimer.Stop();
-            publisher.Stop();
-            _isAdvertising = false;
-            publisher = new BluetoothLEAdvertisementPublisher();
+            lock (_lock)
+            {
+                _advertisingWatchDogTimer.Stop();
+                publisher.Stop();
+                _isAdvertising = false;
+                publisher = new BluetoothLEAdvertisementPublisher();
+            }
         }
 
         private void _advertisingDataGeneratorTimerTimeout(Object sender, EventArgs args)
@@ -68,35 +72,38 @@ namespace BluetoothHandler
         /// </summary>
         public void Start(ushort advertisingTimeMs)
         {
-            if (_isAdvertising)
+            lock (_lock)
             {
-                // Stopping before setting Interval makes the full new time count from now, rather
-                // than from the earlier start.
-                _advertisingWatchDogTimer.Stop();
-                _advertisingWatchDogTimer.Interval = advertisingTimeMs;
-                _advertisingWatchDogTimer.Start();
-            }
-            else
-            {
-                // Removes the previous entry so that only one manufacturer-data section is ever
-                // advertised.
-                publisher.Advertisement.ManufacturerData.Remove(manufacturerData);
-                manufacturerData = new BluetoothLEManufacturerData();
+                if (_isAdvertising)
+                {
+                    // Stopping before setting Interval makes the full new time count from now, rather
+                    // than from the earlier start.
+                    _advertisingWatchDogTimer.Stop();
+                    _advertisingWatchDogTimer.Interval = advertisingTimeMs;
+                    _advertisingWatchDogTimer.Start();
+                }
+                else
+                {
+                    // Removes the previous entry so that only one manufacturer-data section is ever
+                    // advertised.
+                    publisher.Advertisement.ManufacturerData.Remove(manufacturerData);
+                    manufacturerData = new BluetoothLEManufacturerData();
 
-                var writer = new DataWriter();
-                manufacturerData.CompanyId = 0x4944;
-                GenerateNewAdvertisingData();
-                // The payload is the "1111" prefix plus the 20-character identifier, so 24
-                // characters in all.
-                String advertData = "1111" + _advertisingData;
-                writer.WriteString(advertData);
-                manufacturerData.Data = writer.DetachBuffer();
-                publisher.Advertisement.ManufacturerData.Add(manufacturerData);
+                    var writer = new DataWriter();
+                    manufacturerData.CompanyId = 0x4944;
+                    GenerateNewAdvertisingData();
+                    // The payload is the "1111" prefix plus the 20-character identifier, so 24
+                    // characters in all.
+                    String advertData = "1111" + _advertisingData;
+                    writer.WriteString(advertData);
+                    manufacturerData.Data = writer.DetachBuffer();
+                    publisher.Advertisement.ManufacturerData.Add(manufacturerData);
 
-                publisher.Start();
-                _isAdvertising = true;
-                _advertisingWatchDogTimer.Interval = advertisingTimeMs;
-                _advertisingWatchDogTimer.Start();
+                    publisher.Start();
+                    _isAdvertising = true;
+                    _advertisingWatchDogTimer.Interval = advertisingTimeMs;
+                    _advertisingWatchDogTimer.Start();
+                }
             }
         }
     }
