@@ -235,6 +235,13 @@ namespace Security.Tests
             string channel = _service.Channel;
             // No phone paired and no OBR: refused.
             Assert.Equal(new[] { channel, "90", "7F" }, _service.Exchange($"{channel} 90 04"));
+            // OBR and no phone paired: the request and its cancel go to the OBR user's phone.
+            Assert.True(ServiceManagerGrpcApi.EnableOBR("obr-token", "alice").success);
+            _service.Send($"{channel} 90 04");
+            JToken obr = _service.Server.Pending("obr-token");
+            Assert.Equal(new[] { channel, "90", "2D" }, _service.Exchange($"{channel} 91"));
+            Assert.Equal("BE0000", (string)_service.Server.Call(HttpMethod.Get, "operator/pending?to=obr-token").Single(p => (int)p["id"] != (int)obr["id"])["request"]["Message"]);
+            Assert.True(ServiceManagerGrpcApi.DisableOBR().success);
 
             var phone = new ServiceManagerGRPC.Device { DeviceID = "phone-1", Model = "Pixel", Name = "Ana's phone", PairedAt = DateTime.UtcNow.ToString() };
             Assert.True(ServiceManagerGrpcApi.UpdateDeviceInfo(phone).success);
