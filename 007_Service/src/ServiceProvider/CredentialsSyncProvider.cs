@@ -228,7 +228,8 @@ namespace Service.ServiceProvider
             isSyncing = false;
             IncreaseRequestDelay();
             // Retries follow the delays 2, 3, 5 ... 377 s; once the next delay would be 610 or
-            // more, the sequence resets and no retry is scheduled.
+            // more, the sequence resets and no retry is scheduled: the next SyncDatabase call
+            // resumes the lists.
             if (requestDelay < 610)
             {
                 Sync(true);
@@ -237,6 +238,7 @@ namespace Service.ServiceProvider
             {
                 Log.Info("Reset fibo Sequence");
                 ResetRequestDelay();
+                needToSync = false;
             }
 
         }
