@@ -23,6 +23,7 @@ namespace Service.ServiceProvider
             SecurityKeys
         }
 
+        private readonly object syncLock = new object();
         private bool isSyncing;
         private bool needToSync;
         private bool networkAvailable;
@@ -63,57 +64,60 @@ namespace Service.ServiceProvider
         // Called in case a request is successfully handled by the security key
         public void SyncDatabase()
         {
-            // needToSync is true while a run is in progress, so an extra trigger does not rebuild
-            // the lists.
-            if(needToSync || !networkAvailable)
-            { 
-                return;
-            }
-
-            // Lists left from an interrupted run are resumed as they are rather than reloaded.
-            if ((credentialSyncList != null && credentialSyncList.Count > 0) ||
-                (securityKeySyncList != null && securityKeySyncList.Count > 0))
+            lock (syncLock)
             {
+                // needToSync is true while a run is in progress, so an extra trigger does not rebuild
+                // the lists.
+                if(needToSync || !networkAvailable)
+                { 
+                    return;
+                }
+
+                // Lists left from an interrupted run are resumed as they are rather than reloaded.
+                if ((credentialSyncList != null && credentialSyncList.Count > 0) ||
+                    (securityKeySyncList != null && securityKeySyncList.Count > 0))
+                {
+                    Sync();
+                    return;
+                }
+
+                List<Credential> credentialsToSync = Model<Credential>.FindAll();
+                List<SecurityKey> devicesToSync = Model<SecurityKey>.FindAll();
+
+
+                credentialSyncList = new List<CredentialSyncRequest>();
+                securityKeySyncList = new List<SecurityKeySyncRequest>();
+
+                foreach (Credential cred in credentialsToSync)
+                {
+                    credentialSyncList.Add(
+                        new CredentialSyncRequest() { 
+                            CredentialID = cred.Id, 
+                            SignCount = Convert.ToInt32(cred.SignCount) 
+                        }
+                    );
+                }
+
+                foreach (SecurityKey dev in devicesToSync)
+                {
+                    securityKeySyncList.Add(
+                        new SecurityKeySyncRequest() { 
+                            ID = dev.DeviceId 
+                        }
+                    );
+                }
+
+                // With no credentials the run ends here, even when security keys exist.
+                if(credentialSyncList.Count == 0)
+                {
+                    return;
+                }
+
+                this.needToSync = true;
+                SetChunkSize();
+                ResetRequestDelay();
                 Sync();
-                return;
             }
-
-            List<Credential> credentialsToSync = Model<Credential>.FindAll();
-            List<SecurityKey> devicesToSync = Model<SecurityKey>.FindAll();
-
-
-            credentialSyncList = new List<CredentialSyncRequest>();
-            securityKeySyncList = new List<SecurityKeySyncRequest>();
-
-            foreach (Credential cred in credentialsToSync)
-            {
-                credentialSyncList.Add(
-                    new CredentialSyncRequest() { 
-                        CredentialID = cred.Id, 
-                        SignCount = Convert.ToInt32(cred.SignCount) 
-                    }
-                );
-            }
-
-            foreach (SecurityKey dev in devicesToSync)
-            {
-                securityKeySyncList.Add(
-                    new SecurityKeySyncRequest() { 
-                        ID = dev.DeviceId 
-                    }
-                );
-            }
-
-            // With no credentials the run ends here, even when security keys exist.
-            if(credentialSyncList.Count == 0)
-            {
-                return;
-            }
-
-            this.needToSync = true;
-            SetChunkSize();
-            ResetRequestDelay();
-            Sync();
         }
 
         private void OnNetworkStatusChanged(object sender, NetworkConnectionMonitor.ConnectionState state)
@@ -142,11 +146,14 @@ namespace Service.ServiceProvider
         {
             // isSyncing allows only one attempt at a time; it is cleared in OnSuccess and
             // OnFailure.
-            if (isSyncing || !networkAvailable)
+            lock (syncLock)
             {
-                return;
+                if (isSyncing || !networkAvailable)
+                {
+                    return;
+                }
+                isSyncing = true;
             }
-            isSyncing = true;
             Task.Run(async () =>
             {
                 // add delay if this is a retry to sync
