@@ -13,6 +13,7 @@ namespace Service.ServiceProvider
     public class AccesskeyOfflineLogSyncProvider
     {
 
+        private readonly object syncLock = new object();
         private bool networkAvailable;
         private ServerApi.AccessKey.AccessKeyApi api;
 
@@ -87,21 +88,25 @@ namespace Service.ServiceProvider
                     }
                 }
 
-                try
+                // One attempt at a time, so two chains never read and send the same rows.
+                lock (syncLock)
                 {
-                    if (SyncOfflineLogs())
+                    try
                     {
-                        OnSuccess();
+                        if (SyncOfflineLogs())
+                        {
+                            OnSuccess();
+                        }
+                        else
+                        {
+                            OnFailure();
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
+                        Log.Debug(ex.ToString());
                         OnFailure();
                     }
-                }
-                catch (Exception ex)
-                {
-                    Log.Debug(ex.ToString());
-                    OnFailure();
                 }
             });
         }
