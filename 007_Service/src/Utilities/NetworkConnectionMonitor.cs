@@ -23,6 +23,7 @@ namespace Service.Utilities
         public ConnectionState InternetConnectionState { private set; get; }
 
         private Timer timer;
+        private readonly object stateLock = new object();
 
         private NetworkConnectionMonitor()
         {
@@ -46,15 +47,19 @@ namespace Service.Utilities
             ConnectionState connectionState = (Utils.IsConnectedToInternet()) ? ConnectionState.Conected : ConnectionState.Disconnected;
 
             // Subscribers hear only transitions; the first Connected result after start counts as
-            // a change, because the initial state is Disconnected.
-            if (InternetConnectionState != connectionState)
+            // a change, because the initial state is Disconnected. Overlapping checks take turns
+            // here, so each transition is heard once.
+            lock (stateLock)
             {
-                NetworkStatusChangedEventHandler?.Invoke(this, connectionState);
-            }
+                if (InternetConnectionState != connectionState)
+                {
+                    NetworkStatusChangedEventHandler?.Invoke(this, connectionState);
+                }
 
-            // Updated after the event fires, so handlers still see the previous state in
-            // InternetConnectionState.
-            InternetConnectionState = connectionState;
+                // Updated after the event fires, so handlers still see the previous state in
+                // InternetConnectionState.
+                InternetConnectionState = connectionState;
+            }
         }
 
     }
