@@ -219,7 +219,7 @@ namespace Service.Configuration
             if (!File.Exists(GetConfigFileLocation()))
                 return new Config() { AppID = "", Token = "", PinPolicy = null, ServerPublicKey = "", PairedDevice = null, OBR = null, Dev = null, Proxy = null };
             XmlSerializer xml = new XmlSerializer(typeof(Config));
-            FileStream stream = new FileStream(GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
+            using FileStream stream = new FileStream(GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
             var c = (Config)xml.Deserialize(stream);
             stream.Close();
             stream.Dispose();
@@ -227,7 +227,7 @@ namespace Service.Configuration
         }
         public void Save() {
             XmlSerializer xml = new XmlSerializer(GetType());
-            TextWriter writer = new StreamWriter(GetConfigFileLocation());
+            using TextWriter writer = new StreamWriter(GetConfigFileLocation());
             xml.Serialize(writer, this);
             writer.Close();
             writer.Dispose();
