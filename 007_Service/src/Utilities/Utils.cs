@@ -116,7 +116,7 @@ namespace Service.Utilities
                 // that proxy.
                 if(proxyConfig == null)
                 {
-                    Ping ping = new Ping();
+                    using Ping ping = new Ping();
                     string destination = Environment.GetEnvironmentVariable("DALDABEX_PING_DESTINATION") ?? "8.8.8.8";
                     byte[] buffer = new byte[32];
                     int timeout = 3500;
