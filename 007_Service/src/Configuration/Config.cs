@@ -117,6 +117,8 @@ namespace Service.Configuration
             {
                 return $"{{ AccessToken: {AccessToken}, RefreshToken: {RefreshToken}, UserName: {UserName}, LastRefreshTime: {ActivatedAt} }}";
             }
+            public override bool Equals(object obj) => obj is OnBehalfeRegisteration o && AccessToken == o.AccessToken && RefreshToken == o.RefreshToken && UserName == o.UserName && ActivatedAt == o.ActivatedAt;
+            public override int GetHashCode() => HashCode.Combine(AccessToken, RefreshToken, UserName, ActivatedAt);
         }
         [Serializable]
         public class Development
@@ -144,6 +146,8 @@ namespace Service.Configuration
             {
                 return "{ ServerAddress: " + ServerAddress + ", Offline: " + Offline + " }";
             }
+            public override bool Equals(object obj) => obj is Development d && ServerAddress == d.ServerAddress && Offline == d.Offline;
+            public override int GetHashCode() => HashCode.Combine(ServerAddress, Offline);
         }
         [Serializable]
         public class Device
@@ -177,6 +181,8 @@ namespace Service.Configuration
             {
                 return $"{{ DeviceID: {DeviceID}, Model: {Model}, Name: {Name}, PairedAt: {PairedAt} }}";
             }
+            public override bool Equals(object obj) => obj is Device d && DeviceID == d.DeviceID && Model == d.Model && PairedAt == d.PairedAt && Name == d.Name;
+            public override int GetHashCode() => HashCode.Combine(DeviceID, Model, PairedAt, Name);
         }
 
         [Serializable]
@@ -242,9 +248,11 @@ namespace Service.Configuration
             if (config == null)
                 return false;
             return this.Token == config.Token
-                && this.PairedDevice == config.PairedDevice
-                && this.OBR == config.OBR
-                && this.AppID == config.AppID;
+                && Equals(this.PairedDevice, config.PairedDevice)
+                && Equals(this.OBR, config.OBR)
+                && this.AppID == config.AppID
+                && this.ServerPublicKey == config.ServerPublicKey
+                && Equals(this.Dev, config.Dev);
         }
         public override int GetHashCode()
         {
