@@ -227,16 +227,12 @@ namespace Service.Configuration
             XmlSerializer xml = new XmlSerializer(typeof(Config));
             using FileStream stream = new FileStream(GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
             var c = (Config)xml.Deserialize(stream);
-            stream.Close();
-            stream.Dispose();
             return c;
         }
         public void Save() {
             XmlSerializer xml = new XmlSerializer(GetType());
             using TextWriter writer = new StreamWriter(GetConfigFileLocation());
             xml.Serialize(writer, this);
-            writer.Close();
-            writer.Dispose();
         }
         public override string ToString()
         {
