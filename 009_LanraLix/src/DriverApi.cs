@@ -147,7 +147,6 @@ namespace LanraLix
                     // appears within 5000 ms the stream throws instead, which lands in the catch.
                     if (!_inputPipe.Connect(5000))
                     {
-                        _inputPipe.Close();
                         Logger.Log.Error("Could not connect to the Input Pipe.\nReconnecting to the driver...");
                         reconnect = true;
                         continue;
@@ -177,7 +176,6 @@ namespace LanraLix
                 {
                     if (!_outputPipe.Connect(5000))
                     {
-                        _outputPipe.Close();
                         Logger.Log.Error("Could not connect to the Output Pipe.\nReconnecting to the driver...");
                         reconnect = true;
                         continue;
