@@ -1,4 +1,4 @@
-// Stand-in for the BLE radio: the WinRT advertisement types that 002's Advertiser uses. There is
+// Stand-in for the BLE radio: the WinRT advertisement types that BluetoothHandler's Advertiser uses. There is
 // no radio here, so the publisher only keeps what it would advertise and logs it.
 using System;
 using System.Collections.Generic;

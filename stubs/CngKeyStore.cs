@@ -1,6 +1,6 @@
-// Stands in for the Windows CNG key store (CngKey, ECDsaCng, RSACng) that 005 Encryption keeps its
+// Stands in for the Windows CNG key store (CngKey, ECDsaCng, RSACng) that Encryption keeps its
 // ECDH and RSA keys in: a named key is a PKCS#8 file under LocalApplicationData/CngKeys, so a key made
-// by one process opens in the next; the crypto is .NET's ECDsa and RSA. Only what 005 calls.
+// by one process opens in the next; the crypto is .NET's ECDsa and RSA. Only what Encryption calls.
 using System.IO;
 
 namespace System.Security.Cryptography

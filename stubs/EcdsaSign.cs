@@ -1,7 +1,7 @@
-// Stands in for the byte[] overload of starkbank-ecdsa's Ecdsa.sign that 005 ECDsaCrypto.Sign calls (the
+// Stands in for the byte[] overload of starkbank-ecdsa's Ecdsa.sign that Encryption's ECDsaCrypto.Sign calls (the
 // served 1.3.3 has only sign(string, PrivateKey)): ECDSA over SHA-256 by .NET, returned as the package's
-// Signature (DER), as WebAuthn expects. Declared in 005's own namespace, where it comes before the
-// package's Ecdsa, so no EllipticCurve namespace leaves 005 (004 has its own COSE.EllipticCurve).
+// Signature (DER), as WebAuthn expects. Declared in Encryption's own namespace, where it comes before the
+// package's Ecdsa, so no EllipticCurve namespace leaves Encryption (Fido has its own COSE.EllipticCurve).
 using EllipticCurve;
 using System.Security.Cryptography;
 

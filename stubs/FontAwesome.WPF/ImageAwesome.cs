@@ -1,5 +1,5 @@
 // Compile-only stand-in for the FontAwesome.WPF package (ImageAwesome and its icon names), which is not served
-// here; WPF does not run on this machine. Only the members that 010's XAML and pages use.
+// here; WPF does not run on this machine. Only the members that IxteVio's XAML and pages use.
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;

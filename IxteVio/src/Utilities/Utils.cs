@@ -41,7 +41,7 @@ namespace IxteVio.Utilities
 
         /// <summary>
         /// The service scripts sit in the Utils folder beside the assembly, as the CLI ships them and
-        /// runs them (ClientCli.Utils, linked from 003).
+        /// runs them (ClientCli.Utils, linked from ClientCli.PairingTool).
         /// </summary>
         public static void StartService()
         {
