@@ -376,18 +376,18 @@ namespace ClientCli
         private static void RunStartDevelopmentMode(DevelopmentCommandOptions opts)
         {
             // mode
-            string address = "auto";
+            string offlineMode = "auto";
 
             // server address
-            string addr = "https://authnapi.vendor.example/apis/access-key-cli/v1";
+            string serverAddress = "https://authnapi.vendor.example/apis/access-key-cli/v1";
 
             if (opts.Default)
             {
-                addr = "https://test.authnapi.vendor.example/apis/access-key-cli/v1";
+                serverAddress = "https://test.authnapi.vendor.example/apis/access-key-cli/v1";
             }
             else if (!string.IsNullOrEmpty(opts.ServerAddress))
             {
-                addr = opts.ServerAddress;
+                serverAddress = opts.ServerAddress;
             }
 
             if (!string.IsNullOrEmpty(opts.Offline))
@@ -410,10 +410,10 @@ namespace ClientCli
                     return;
                 }
 
-                address = opts.Offline;
+                offlineMode = opts.Offline;
             }
 
-            ServiceManagerGrpcApi.SetDevMode(addr, address);
+            ServiceManagerGrpcApi.SetDevMode(serverAddress, offlineMode);
 
             Utils.RestartService();
         }
