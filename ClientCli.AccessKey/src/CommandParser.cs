@@ -486,10 +486,10 @@ namespace ClientCli
 
             try
             {
-                ServiceManagerConfig status = ServiceManagerGrpcApi.GetConfig();
+                ServiceManagerConfig config = ServiceManagerGrpcApi.GetConfig();
                 Console.WriteLine("Accesskey Service is running.");
-                string driverVersion = status.IsDriverEnabled ? "Enabled" : "Disabled";
-                Console.WriteLine("Driver is " + driverVersion);
+                string driverState = config.IsDriverEnabled ? "Enabled" : "Disabled";
+                Console.WriteLine("Driver is " + driverState);
             }
             catch (Exception e)
             {
