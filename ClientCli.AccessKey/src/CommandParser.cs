@@ -252,7 +252,7 @@ namespace ClientCli
                 if (proxy.ProxyIpAddress == null && proxy.ProxyPort == null && proxy.ProxyUsername == null && proxy.ProxyPassword == null)
                 {
                     // system default proxy settings
-                    Config.ProxyConfig pxconf = new Config.ProxyConfig
+                    config.Proxy = new Config.ProxyConfig
                     {
                         Source = Config.ProxySource.System,
                         Host = null,
@@ -261,7 +261,6 @@ namespace ClientCli
                         Password = null
                     };
 
-                    config.Proxy = pxconf;
                     Service.ServiceManager.Service.GlobalConfig = config;
                     Service.ServiceManager.Service.GlobalConfig.Save();
                 }
@@ -270,7 +269,7 @@ namespace ClientCli
                     // manual proxy settings and no credentials
                     if (proxy.ProxyUsername == null && proxy.ProxyPassword == null)
                     {
-                        Config.ProxyConfig pxconf = new Config.ProxyConfig
+                        config.Proxy = new Config.ProxyConfig
                         {
                             Source = Config.ProxySource.Manual,
                             Host = proxy.ProxyIpAddress,
@@ -279,13 +278,12 @@ namespace ClientCli
                             Password = null
                         };
 
-                        config.Proxy = pxconf;
                         Service.ServiceManager.Service.GlobalConfig = config;
                         Service.ServiceManager.Service.GlobalConfig.Save();
                     }
                     else if (proxy.ProxyUsername != null && proxy.ProxyPassword != null)
                     {
-                        Config.ProxyConfig pxconf = new Config.ProxyConfig
+                        config.Proxy = new Config.ProxyConfig
                         {
                             Source = Config.ProxySource.Manual,
                             Host = proxy.ProxyIpAddress,
@@ -294,7 +292,6 @@ namespace ClientCli
                             Password = proxy.ProxyPassword
                         };
 
-                        config.Proxy = pxconf;
                         Service.ServiceManager.Service.GlobalConfig = config;
                         Service.ServiceManager.Service.GlobalConfig.Save();
                     }
