@@ -14,7 +14,7 @@ namespace ClientCli
         static void Main(string[] args)
         {
             // grpc connection default port
-            ServiceManagerGrpcApi.SetPort(8339);
+            ServiceManagerGrpcApi.SetPort(Service.Constants.GrpcPorts.AccessKey);
             CommandParser.execute(args);
         }
     }
