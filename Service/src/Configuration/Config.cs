@@ -226,8 +226,7 @@ namespace Service.Configuration
                 return new Config() { AppID = "", Token = "", PinPolicy = null, ServerPublicKey = "", PairedDevice = null, OBR = null, Dev = null, Proxy = null };
             XmlSerializer xml = new XmlSerializer(typeof(Config));
             using FileStream stream = new FileStream(GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
-            var c = (Config)xml.Deserialize(stream);
-            return c;
+            return (Config)xml.Deserialize(stream);
         }
         public void Save() {
             XmlSerializer xml = new XmlSerializer(GetType());
