@@ -22,7 +22,7 @@ namespace Service.SecurityKeys
             if (ServiceManager.Service.GlobalConfig.Dev == null)
             {
                 // Release version
-                _api = new SmartPhoneApi("https://api.server.example/v2", ServiceManager.Service.GlobalConfig.Token, true, Utilities.Utils.GetProxy());
+                _api = new SmartPhoneApi(ServiceManager.Service.ReleaseServerAddress, ServiceManager.Service.GlobalConfig.Token, true, Utilities.Utils.GetProxy());
             }
             else
             {
