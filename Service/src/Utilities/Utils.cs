@@ -76,7 +76,7 @@ namespace Service.Utilities
             while (input > 0)
             {
                 tempbuffer[i] = (byte)(input & 0xFF);
-                input = input = input >> 8;
+                input = input >> 8;
                 i--;
             }
 
