@@ -21,7 +21,7 @@ namespace Encryption
         {
             get
             {
-                return ExrtactPublicKey();
+                return ExtractPublicKey();
             }
         }
         public byte[] SharedSecret
@@ -31,7 +31,7 @@ namespace Encryption
                 return _secret;
             }
         }
-        private string ExrtactPublicKey()
+        private string ExtractPublicKey()
         {
 
             ECParameters ecdsaPublic;
@@ -137,22 +137,22 @@ namespace Encryption
             return Encoding.Latin1.GetBytes(original);
         }
 
-        public string Decrypt(string chipher, PaddingMode padding = PaddingMode.None)
+        public string Decrypt(string cipherText, PaddingMode padding = PaddingMode.None)
         {
-            var cipherbytes = Utils.StringToByteArray(chipher);
+            var cipherbytes = Utils.StringToByteArray(cipherText);
             return Utils.ByteArrayToString(Decrypt(cipherbytes, padding));
         }
 
         public string Encrypt(string message, PaddingMode padding = PaddingMode.None)
         {
-            var cipherbytes = Utils.StringToByteArray(message);
-            return Utils.ByteArrayToString(Encrypt(cipherbytes, padding));
+            var messageBytes = Utils.StringToByteArray(message);
+            return Utils.ByteArrayToString(Encrypt(messageBytes, padding));
         }
 
 
         public byte[] GenerateSharedSecret( string publicKey)
         {
-            using ECDiffieHellman otherPpartyDH = ECDiffieHellman.Create(GetECDsaParams(publicKey));
+            using ECDiffieHellman otherPartyDH = ECDiffieHellman.Create(GetECDsaParams(publicKey));
             ECDiffieHellman ourDH;
             if (_isCng)
                 ourDH = ECDiffieHellman.Create(_ecdsaCng.ExportParameters(true));
@@ -161,7 +161,7 @@ namespace Encryption
 
             using (ourDH)
             {
-                _secret = ourDH.DeriveKeyFromHash(otherPpartyDH.PublicKey, HashAlgorithmName.SHA256);
+                _secret = ourDH.DeriveKeyFromHash(otherPartyDH.PublicKey, HashAlgorithmName.SHA256);
             }
             return _secret;
         }

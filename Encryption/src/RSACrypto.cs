@@ -41,9 +41,9 @@ namespace Encryption
 
         public string Decrypt(string base64EncodedData)
         {
-            byte[] data = Convert.FromBase64String(base64EncodedData);
-            byte[] cipherText = _rsa.Decrypt(data, RSAEncryptionPadding.Pkcs1);
-            return Encoding.ASCII.GetString(cipherText);
+            byte[] cipherText = Convert.FromBase64String(base64EncodedData);
+            byte[] plainText = _rsa.Decrypt(cipherText, RSAEncryptionPadding.Pkcs1);
+            return Encoding.ASCII.GetString(plainText);
         }
 
         public void Dispose()
