@@ -274,8 +274,8 @@ namespace Fido.Command
             List<byte> message = new List<byte>();
             message.AddRange(newPinEnc);
             message.AddRange(pinHashEnc);
-            byte[] ba = message.ToArray();
-            byte[] validHash = hmac.ComputeHash(ba).Take(16).ToArray();
+            byte[] pinAuthData = message.ToArray();
+            byte[] validHash = hmac.ComputeHash(pinAuthData).Take(16).ToArray();
 
             if (!pinAuth.SequenceEqual(validHash))
             {
@@ -406,9 +406,9 @@ namespace Fido.Command
 
             // Decrypt pin hash
             byte[] decryptedPinHash = ecdsaCrypto.Decrypt(pinHashEnc, PaddingMode.None);
-            byte[] cp = Utils.StringToByteArray(currentPin);
+            byte[] currentPinHash = Utils.StringToByteArray(currentPin);
 
-            return cp.SequenceEqual(decryptedPinHash);
+            return currentPinHash.SequenceEqual(decryptedPinHash);
         }
 
         private byte[] GeneratePinToken()

@@ -20,7 +20,7 @@ namespace Fido.Command
 
         // Optional parameters
         private PublicKeyCredentialDescriptor[] allowList; // Optional
-        private RequestExtension extentions; // Optional
+        private RequestExtension extensions; // Optional
         private Dictionary<string, bool> options; // Optional
         private byte[] pinAuth; // Optional
         private int pinProtocol; //Optional
@@ -122,7 +122,7 @@ namespace Fido.Command
             rpID = GetRPIDFromRequest(request);
             clientDataHash = GetClientDataHashFromRequest(request);
             allowList = GetAllowListFromRequest(request);
-            extentions = GetExtensionsFromRequest(request);
+            extensions = GetExtensionsFromRequest(request);
             options = GetOptionsFromRequest(request);
             pinAuth = GetPinAuthFromRequest(request);
             pinProtocol = GetPinProtocolFromRequest(request);
@@ -306,8 +306,8 @@ namespace Fido.Command
             List<byte> message = new List<byte>();
             message.AddRange(authData);
             message.AddRange(clientDataHash);
-            byte[] ba = message.ToArray();
-            return ecdsaCrypto.Sign(ba);
+            byte[] signedData = message.ToArray();
+            return ecdsaCrypto.Sign(signedData);
         }
 
         private Dictionary<string, object> GetCredentialResponse(Credential credential)
@@ -335,8 +335,8 @@ namespace Fido.Command
             if(rp.Id != null)
             {
                 SHA256 sha256 = SHA256.Create();
-                byte[] ba = Encoding.UTF8.GetBytes(rp.Id);
-                return sha256.ComputeHash(ba);
+                byte[] rpIdBytes = Encoding.UTF8.GetBytes(rp.Id);
+                return sha256.ComputeHash(rpIdBytes);
             }
             return null;
         }
@@ -351,7 +351,7 @@ namespace Fido.Command
 
             SecurityKey securityKey = SecurityKey.FindById(securityKeyId);
 
-            if (extentions != null)
+            if (extensions != null)
             {
                 ed = 1;
             }
@@ -392,30 +392,30 @@ namespace Fido.Command
 
         private byte[] GetExtensions(string credRandom)
         {
-            if (extentions == null)
+            if (extensions == null)
             {
                 return new byte[0];
             }
 
-            AuthenticationHmacSecret authDecodeSecret = new AuthenticationHmacSecret(extentions);
-            byte[] salt = Utils.StringToByteArray(credRandom);
+            AuthenticationHmacSecret hmacSecretExtension = new AuthenticationHmacSecret(extensions);
+            byte[] credRandoms = Utils.StringToByteArray(credRandom);
 
-            byte[] saltToUse;
+            byte[] credRandomToUse;
             if (pinProtocol == 1 && pinAuth != null)
             {
-                saltToUse = salt.Skip(32).ToArray();
+                credRandomToUse = credRandoms.Skip(32).ToArray();
             }
             else if (options != null && options.ContainsKey("uv") && options["uv"])
             {
                 // Without a PIN nothing verifies the user, whatever the options ask
-                saltToUse = salt.Take(32).ToArray();
+                credRandomToUse = credRandoms.Take(32).ToArray();
             }
             else
             {
-                saltToUse = salt.Take(32).ToArray();
+                credRandomToUse = credRandoms.Take(32).ToArray();
             }
 
-            byte[] hmacSecret = authDecodeSecret.GetHMACSecret(saltToUse);
+            byte[] hmacSecret = hmacSecretExtension.GetHMACSecret(credRandomToUse);
 
             return CBORObject.FromObject(new Dictionary<string, byte[]>
             {
@@ -492,10 +492,10 @@ namespace Fido.Command
         private byte[] GetSignCount()
         {
             Credential credential = SecurityKey.FindById(securityKeyId).Credential;
-            int sign = Convert.ToInt32(credential.SignCount);
-            credential.SignCount = (sign + 1).ToString();
+            int signCount = Convert.ToInt32(credential.SignCount);
+            credential.SignCount = (signCount + 1).ToString();
             credential.Save();
-            return Utils.IntegerToByteArray(sign, 4);
+            return Utils.IntegerToByteArray(signCount, 4);
         }
 
         private void UpdateMaxAttempts()
