@@ -44,11 +44,11 @@ namespace DB.Model
 		/// <summary>
 		/// Finds SecurityKey based on DeviceId
 		/// </summary>
-		public static SecurityKey FindByDeviceID(string id)
+		public static SecurityKey FindByDeviceID(string deviceId)
 		{
 			// Returns the first matching device only; other rows with the same device id are
 			// ignored.
-			SecurityKey result = Database.DB.Find<SecurityKey>(c => c.DeviceId == id);
+			SecurityKey result = Database.DB.Find<SecurityKey>(c => c.DeviceId == deviceId);
 			if (result != null)
 			{
 				result.PostLoad();
@@ -60,11 +60,11 @@ namespace DB.Model
 		/// <summary>
 		/// Deletes SecurityKey based on DeviceId
 		/// </summary>
-		/// <param name="id"></param>
-		public static void DeleteByDeviceId(string id)
+		/// <param name="deviceId"></param>
+		public static void DeleteByDeviceId(string deviceId)
 		{
 			// Only the first matching row is removed.
-			SecurityKey result = SecurityKey.FindByDeviceID(id);
+			SecurityKey result = SecurityKey.FindByDeviceID(deviceId);
 			if (result != null)
 				Database.DB.Delete(result);
 		}
