@@ -28,12 +28,8 @@ namespace Encryption
         {
             try
             {
-                byte[] result = new byte[byteArray.Length];
-
-                Array.Copy(byteArray, result, byteArray.Length);
-
                 var hex = new StringBuilder(byteArray.Length * 2);
-                foreach (byte b in result)
+                foreach (byte b in byteArray)
                     hex.AppendFormat("{0:x2}", b);
 
                 return hex.ToString();

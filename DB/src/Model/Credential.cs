@@ -40,8 +40,7 @@ namespace DB.Model
 			get
 			{
 				// Find all based on credential ID
-				List<SecurityKey> keys = SecurityKey.FindAll().Where(sk => sk.CredentialId == this.Id).ToList();
-				return keys;
+				return SecurityKey.FindAll().Where(sk => sk.CredentialId == this.Id).ToList();
 			}
 		}
 

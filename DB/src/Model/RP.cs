@@ -21,8 +21,7 @@ namespace DB.Model
 			get
 			{
 				// Find all based on RP ID
-				List<Credential> credentials = Credential.FindAll().Where(c => c.RPId == this.Id).ToList();
-				return credentials;
+				return Credential.FindAll().Where(c => c.RPId == this.Id).ToList();
 			}
 		}
 	}

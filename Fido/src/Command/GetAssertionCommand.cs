@@ -217,8 +217,7 @@ namespace Fido.Command
 
             try
             {
-                Dictionary<string, bool> response = cbor[0x05].ToObject<Dictionary<string, bool>>();
-                return response;
+                return cbor[0x05].ToObject<Dictionary<string, bool>>();
             }
             catch
             {
@@ -386,8 +385,7 @@ namespace Fido.Command
                 uv = 0;
             }
 
-            byte flags = (byte) Utils.ByteArrayToInteger(new byte[] { ed, at, 0, 0, 0, uv, 0, up });
-            return flags;
+            return (byte) Utils.ByteArrayToInteger(new byte[] { ed, at, 0, 0, 0, uv, 0, up });
         }
 
         private byte[] GetExtensions(string credRandom)
