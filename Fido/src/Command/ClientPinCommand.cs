@@ -29,7 +29,7 @@ namespace Fido.Command
         public ClientPinCommand(string securityKeyId)
         {
             this.securityKeyId = securityKeyId;
-            ecdsaCrypto = new ECDsaCrypto("com.daldabex.ecdh.fido");
+            ecdsaCrypto = new ECDsaCrypto(ECDsaCrypto.DH_KEY_ID);
         }
 
         public override CBORObject Process(CBORObject request)
