@@ -29,11 +29,11 @@ namespace IxteVio
 
 
 
-            string mutextName =  IxteVio.Properties.Resources.MainProgramTitle;
+            string mutexName =  IxteVio.Properties.Resources.MainProgramTitle;
             // Owning the named mutex marks the first instance. The static field keeps it
             // referenced while the process runs. The name comes from the MainProgramTitle
             // resource, so a different title makes separate instances.
-            _mutex = new Mutex(true, mutextName, out bool isNew);
+            _mutex = new Mutex(true, mutexName, out bool isNew);
             if (!isNew) // NOT New
             {
                 // Only exactly one argument is forwarded; with none or several, nothing is sent.

@@ -11,25 +11,25 @@ namespace IxteVio
         private ApplicationStatus _status;
         private GrpcClients.ServiceManagerConfig _config;
         private string _loggedInUserName;
-        private static Global s_instanse;
+        private static Global s_instance;
         public static bool LaunchedAsSecondWindow { get; set; } = false;
         public static ApplicationStatus Status
         {
-            get => s_instanse._status;
+            get => s_instance._status;
             set
             {
-                s_instanse._status = value;
+                s_instance._status = value;
                 ApplicationStatusChangedEventHandler?.Invoke(null, null);
             }
         }
 
-        public static string UserName { get => s_instanse._loggedInUserName; set => s_instanse._loggedInUserName = value; }
+        public static string UserName { get => s_instance._loggedInUserName; set => s_instance._loggedInUserName = value; }
         public static GrpcClients.ServiceManagerConfig Config
         {
-            get => s_instanse._config;
+            get => s_instance._config;
             set
             {
-                s_instanse._config = value;
+                s_instance._config = value;
                 GlobalConfigChangedEventHandler?.Invoke(null, null);
             }
         }
@@ -62,8 +62,8 @@ namespace IxteVio
         public static void Init()
         {
             
-            if (s_instanse == null)
-                s_instanse = new Global();
+            if (s_instance == null)
+                s_instance = new Global();
             
             Config = GrpcClients.ServiceManagerGrpcApi.GetConfig();
             _ = Config;
@@ -82,9 +82,9 @@ namespace IxteVio
             }
 
             //----------Updating----------.     
-            if(s_instanse._isFirstRun)
+            if(s_instance._isFirstRun)
             {
-                s_instanse._isFirstRun = false;
+                s_instance._isFirstRun = false;
                 Status = ApplicationStatus.Updating;
                 if (UpdateManager.Updater.HasNewer())
                     MainWindow.ShowUpdateAlert(" A newer version is available","Do you want to download and install the new version?");
@@ -300,12 +300,12 @@ namespace IxteVio
                 ss.ShowDialog();
             });
         }
-        internal static void ShowUpdateAlert(string title,string questioonStr)
+        internal static void ShowUpdateAlert(string title,string questionStr)
         {
             bool res = false;
             Application.Current.Dispatcher.Invoke(() =>
             {
-                Windows.YesNoWindow window = new Windows.YesNoWindow(title, questioonStr);
+                Windows.YesNoWindow window = new Windows.YesNoWindow(title, questionStr);
                 window.ShowDialog();
                 res = window.DialogResult == true;
             });

@@ -60,11 +60,11 @@ namespace IxteVio.Pages
         private void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
         {
             _timer.Stop();
-            ShowReleadBtn();
+            ShowReloadBtn();
             _poolingTimer.Stop();
         }
 
-        private void ShowReleadBtn()
+        private void ShowReloadBtn()
         {
             ShowQR(null);
         }
@@ -287,7 +287,7 @@ namespace IxteVio.Pages
             catch (Exception exp)
             {
                 Log.Error("[PairingPage.ReloadQRImage] Can't get a new QR code " + exp.Message);
-                ShowReleadBtn();
+                ShowReloadBtn();
             }
         }
 
