@@ -278,9 +278,9 @@ namespace IxteVio
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                var da = new DaldaBexAlert(Properties.Resources.ServiceStopedTitleStr, Properties.Resources.ServiceStopedStr, "Red", Properties.Resources.StartServiceStr);
-                da.ShowDialog();
-                if (da.DialogResult == true)
+                var alert = new DaldaBexAlert(Properties.Resources.ServiceStopedTitleStr, Properties.Resources.ServiceStopedStr, "Red", Properties.Resources.StartServiceStr);
+                alert.ShowDialog();
+                if (alert.DialogResult == true)
                 {
                     try
                     {
@@ -296,8 +296,8 @@ namespace IxteVio
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                var ss = new DaldaBexAlert(title, message, "Red", Properties.Resources.OKStr);
-                ss.ShowDialog();
+                var alert = new DaldaBexAlert(title, message, "Red", Properties.Resources.OKStr);
+                alert.ShowDialog();
             });
         }
         internal static void ShowUpdateAlert(string title,string questionStr)
