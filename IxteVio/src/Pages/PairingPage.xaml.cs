@@ -36,7 +36,7 @@ namespace IxteVio.Pages
         private readonly Mutex _mutex;
         private Boolean _isFound;
         private Timer _poolingTimer;
-        private Timer _timer;
+        private Timer _qrExpiryTimer;
 
         public PairingPage()
         {
@@ -49,17 +49,17 @@ namespace IxteVio.Pages
             _poolingTimer.Elapsed += PoolingForPair;
             _poolingTimer.Interval = POOLING_THREAD_TIMEOUT_MS;
 
-            _timer = new Timer();
-            _timer.Elapsed += OnTimedEvent;
-            _timer.Interval = RELOAD_QR_TIMEOUT_MS;
+            _qrExpiryTimer = new Timer();
+            _qrExpiryTimer.Elapsed += OnQrExpired;
+            _qrExpiryTimer.Interval = RELOAD_QR_TIMEOUT_MS;
         }
 
         /// <summary>
         /// On QR expiry polling stops too, so no phone is detected until the user reloads.
         /// </summary>
-        private void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
+        private void OnQrExpired(Object source, System.Timers.ElapsedEventArgs e)
         {
-            _timer.Stop();
+            _qrExpiryTimer.Stop();
             ShowReloadBtn();
             _poolingTimer.Stop();
         }
@@ -104,7 +104,7 @@ namespace IxteVio.Pages
                     Log.Error("[PairingPage.PageLoaded] Can't get paired device " + exp.Message);
                     Log.Error("Stacktrace :\n " + exp.StackTrace);
                     _poolingTimer.Stop();
-                    _timer.Stop();
+                    _qrExpiryTimer.Stop();
                     MessageBox.Show("Something went wrong!\nPlease check your connection and try again in a few seconds.", "Evvovia Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Error);
                     MainWindow.GoToPage("/Pages/MainPage.xaml");
                     return;
@@ -265,7 +265,7 @@ namespace IxteVio.Pages
                 {
                     QRCodeImage.Source = image;
                     reloadBtn.IsEnabled = false;
-                    _timer.Start();
+                    _qrExpiryTimer.Start();
                     // Stop then Start restarts the polling interval. The 30 s expiry timer starts
                     // with each new QR.
                     _poolingTimer.Stop();
@@ -310,7 +310,7 @@ namespace IxteVio.Pages
         private void CancelBtnClick(object sender, RoutedEventArgs e)
         {
             _poolingTimer.Stop();
-            _timer.Stop();
+            _qrExpiryTimer.Stop();
             MainWindow.GoToPage("/Pages/MainPage.xaml");
         }
     }
