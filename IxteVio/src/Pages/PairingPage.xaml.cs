@@ -218,9 +218,7 @@ namespace IxteVio.Pages
             }
 
             ShowLoading();
-            var qrLink = serverApi.GetNewQrCode();
-
-            return qrLink;
+            return serverApi.GetNewQrCode();
         }
 
         private BitmapImage? MakeQRImage(String qrLink)
