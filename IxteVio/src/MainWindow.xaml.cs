@@ -66,7 +66,6 @@ namespace IxteVio
                 s_instance = new Global();
             
             Config = GrpcClients.ServiceManagerGrpcApi.GetConfig();
-            _ = Config;
             //----------Enabling----------.     
             if (!Config.IsDriverEnabled)
             {
