@@ -46,7 +46,7 @@ namespace IxteVio
             InitializeComponent();
             // Right-to-left only when the resource culture tag is exactly "fa"; any other tag,
             // including a regional one such as "fa-IR", gets left-to-right.
-            if (Properties.Resources.Culture.IetfLanguageTag.ToString() == "fa")
+            if (Properties.Resources.Culture.IetfLanguageTag == "fa")
                 FlowDir = FlowDirection.RightToLeft;
             else
                 FlowDir = FlowDirection.LeftToRight;
