@@ -54,9 +54,8 @@ namespace IxteVio.Pages
                 if (Global.Status == ApplicationStatus.ObrReady || Global.Status == ApplicationStatus.ObrActive)
                 {
                     string name = Global.Config.OBR.UserName;
-                    // Names longer than 10 characters are cut to 10 plus "...", so
-                    // "administrator1" becomes "administ..." padded to "administra...". A null
-                    // UserName would throw here.
+                    // Names longer than 10 characters are cut to their first 10 plus "...", so
+                    // "administrator1" becomes "administra...". A null UserName would throw here.
                     if (name.Length > 10)
                     {
                         name = name.Substring(0, 10) + "...";
