@@ -40,10 +40,8 @@ namespace Service.Utilities
         /// </summary>
         public static string ByteArrayToString(byte[] byteArray)
         {
-            byte[] copy = new byte[byteArray.Length];
-            Array.Copy(byteArray, copy, byteArray.Length);
             StringBuilder sb = new StringBuilder(byteArray.Length * 2);
-            foreach (byte b in copy)
+            foreach (byte b in byteArray)
                 sb.AppendFormat("{0:x2}", b);
             return sb.ToString();
         }
