@@ -396,21 +396,21 @@ namespace Fido.Command
             }
 
             AuthenticationHmacSecret hmacSecretExtension = new AuthenticationHmacSecret(extensions);
-            byte[] credRandoms = Utils.StringToByteArray(credRandom);
+            byte[] credRandomBytes = Utils.StringToByteArray(credRandom);
 
             byte[] credRandomToUse;
             if (pinProtocol == 1 && pinAuth != null)
             {
-                credRandomToUse = credRandoms.Skip(32).ToArray();
+                credRandomToUse = credRandomBytes.Skip(32).ToArray();
             }
             else if (options != null && options.ContainsKey("uv") && options["uv"])
             {
                 // Without a PIN nothing verifies the user, whatever the options ask
-                credRandomToUse = credRandoms.Take(32).ToArray();
+                credRandomToUse = credRandomBytes.Take(32).ToArray();
             }
             else
             {
-                credRandomToUse = credRandoms.Take(32).ToArray();
+                credRandomToUse = credRandomBytes.Take(32).ToArray();
             }
 
             byte[] hmacSecret = hmacSecretExtension.GetHMACSecret(credRandomToUse);
