@@ -379,11 +379,7 @@ namespace Fido.Command
                     uv = 0;
                 }
             }
-            else if (options != null && options.ContainsKey("uv") && options["uv"])
-            {
-                // Without a PIN nothing verifies the user, whatever the options ask
-                uv = 0;
-            }
+            // Without a PIN nothing verifies the user, whatever the options ask: uv stays 0
 
             return (byte) Utils.ByteArrayToInteger(new byte[] { ed, at, 0, 0, 0, uv, 0, up });
         }
@@ -403,13 +399,9 @@ namespace Fido.Command
             {
                 credRandomToUse = credRandomBytes.Skip(32).ToArray();
             }
-            else if (options != null && options.ContainsKey("uv") && options["uv"])
-            {
-                // Without a PIN nothing verifies the user, whatever the options ask
-                credRandomToUse = credRandomBytes.Take(32).ToArray();
-            }
             else
             {
+                // Without a PIN nothing verifies the user, whatever the options ask
                 credRandomToUse = credRandomBytes.Take(32).ToArray();
             }
 
